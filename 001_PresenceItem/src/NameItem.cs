@@ -36,10 +36,10 @@ namespace PresenceItem {
       return 100;
     }
 
-    public Control GetTile(Size size) {
+    public Control GetTile(int focus) {
       Label nameLabel = new Label();
       nameLabel.Text = this.name;
-      nameLabel.Size = size;
+      nameLabel.Height = focus;
      return nameLabel;
     }
 
@@ -54,7 +54,9 @@ namespace PresenceItem {
     string name;
     string email;
 
-    public void StartItem(GroupLab.Networking.SharedDictionary sd, string path, bool master) {
+    public event ChangeEventHandler ItemChanged;
+
+    public void StartItem(GroupLab.Networking.SharedDictionary sd, string path, bool master, string currentUserKey) {
       this.sd = sd;
       this.path = path;
       this.master = master;

@@ -264,7 +264,7 @@ namespace PresenceItem
                 photo = (Photo)decoder.Decompress(buff);
                 ScalePhoto(size, photo);
                 returnValue = System.Drawing.Image.FromHbitmap(photo.Hbitmap);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(photo)) System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
             }
             catch (Exception)
             {
@@ -328,7 +328,7 @@ namespace PresenceItem
             ScalePhoto(size, photo);
             // FromHbitmap copies the pixels, so the COM photo can be released right after.
             System.Drawing.Image returnValue = System.Drawing.Image.FromHbitmap(photo.Hbitmap);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(photo)) System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
             return returnValue;
         }
 
@@ -349,7 +349,7 @@ namespace PresenceItem
             }
             ScalePhoto(size, photo);
             System.Drawing.Image returnValue = System.Drawing.Image.FromHbitmap(photo.Hbitmap);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(photo)) System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
             return returnValue;
         }
 
@@ -385,8 +385,8 @@ namespace PresenceItem
             //Create a buffer based on the image
             buff = compressor.Compress(photo);
             sd[picturePath] = buff;
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(compressor);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(photo)) System.Runtime.InteropServices.Marshal.ReleaseComObject(photo);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(compressor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(compressor);
         }
 
         //The access points through which users read and write their status.
@@ -723,6 +723,7 @@ namespace PresenceItem
             
 
 			#endregion
+            StartItems();
             // The tile is set up before these events, because OnNimbusChanged pushes the nimbus
             // into the tile. Raising them once gives listeners the current nimbus, video
             // permission and picture without waiting for a change.
@@ -744,9 +745,9 @@ namespace PresenceItem
             if (separate == null)
             {
                 if (master)
-                    separate = new MasterPresenceFull(this);
+                    separate = new MasterSeparate(this);
                 else
-                    separate = new SlavePresenceFull(this);
+                    separate = new SlaveSeparate(this);
                 separate.Closed += new EventHandler(separate_Closed);
                 separate.Show();
             }
@@ -812,6 +813,7 @@ namespace PresenceItem
 				idle.Enabled = false;
             }
 
+            StopItems();
             if (tile != null)
                 tile.Dispose();
             if (transients != null)

@@ -37,7 +37,9 @@ namespace PresenceItem {
       large.Width=imageWidth;
     }
 
-    public void StartItem(SharedDictionary sd, string path, bool master) {
+    public event ChangeEventHandler ItemChanged;
+
+    public void StartItem(SharedDictionary sd, string path, bool master, string currentUserKey) {
       this.sd = sd;
       this.path = path;
 
@@ -56,6 +58,12 @@ namespace PresenceItem {
         this.sd[this.path+".transient"]=this.sd.Id;
         TransmitVideo();
       }
+    }
+
+    private void TransmitVideo() {
+      camera = new Camera();
+      camera.Captured += new CapturedEventHandler(camera_Captured);
+      camera.FrameRate = 1f;
     }
 
     private void camera_Captured(IPhoto frame) {
@@ -93,7 +101,8 @@ namespace PresenceItem {
       return large;
     }
 
-    public Control GetTile(Size size) {
+    public Control GetTile(int focus) {
+      Size size = new Size(imageWidth, focus);
       medium.SuspendLayout();
       float aspectRatio = 144f/172f;
       float curAspectRatio = (float)size.Height/size.Width;

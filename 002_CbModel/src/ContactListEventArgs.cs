@@ -19,4 +19,6 @@ namespace CbModel
 			get { return contactList; }
 		}
 	}
+
+	public delegate void ContactListEventHandler(object sender, ContactListEventArgs e);
 }

@@ -42,6 +42,7 @@ namespace CbModel {
 			// The item is made, and started if its owner is known, while this object is being
 			// built.
 			this.item = factory.GetExistingItem(this.key, this.mainModel.Owner);
+			this.item.ItemChanged += new ChangeEventHandler(item_ItemChanged);
 
 			// Deletion is signalled through a separate path so every copy of this item sees it.
 			this.deletePath = "/delete_item/" + this.Key;

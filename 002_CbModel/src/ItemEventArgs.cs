@@ -20,4 +20,6 @@ namespace CbModel
 			get { return this.item; }
 		}
 	}
+
+	public delegate void ItemEventHandler(object sender, ItemEventArgs e);
 }

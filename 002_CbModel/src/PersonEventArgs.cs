@@ -15,4 +15,6 @@ namespace CbModel
 			get { return person; }
 		}
 	}
+
+	public delegate void PersonEventHandler(object sender, PersonEventArgs e);
 }

@@ -316,7 +316,8 @@ namespace CbModel
 			// Indicate to the system the place is active to the system
 			get{ return itemChangeActive && nameChangeActive
 					&& personChangeActive && focusChangeActive
-					&& colourActive && ownerInfoActive; }
+					&& colourActive && ownerInfoActive
+					&& toolTipDisplayActive && separateDisplayActive; }
 		}
 
 		/// <summary>

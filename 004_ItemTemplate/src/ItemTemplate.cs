@@ -198,6 +198,43 @@ namespace ItemTemplate {
 
 	#region master
 
+	public class MasterTile : Tile {
+
+		private System.ComponentModel.Container components = null;
+
+		public MasterTile(ItemTemplate main) : base(main) {
+			InitializeComponent();
+			this.BackColor = Color.Red;
+		}
+
+		protected override void Dispose( bool disposing ) {
+			if( disposing ) {
+				if(components != null) {
+					components.Dispose();
+				}
+			}
+			base.Dispose( disposing );
+		}
+
+		private void InitializeComponent() {
+			// 
+			// MasterTile
+			// 
+			this.Name = "MasterTile";
+		}
+    }
+
+	public class MasterSeparate : Form {
+		protected ItemTemplate main;
+
+		public MasterSeparate(ItemTemplate main) {
+			this.main = main;
+			this.Name = "MasterSeparate";
+			this.Text = "MasterSeparate";
+			this.BackColor = Color.Red;
+		}
+    }
+
 	public class MasterTransient : Transient {
 
 		private System.ComponentModel.Container components = null;
@@ -256,6 +293,17 @@ namespace ItemTemplate {
     }
     #endregion slave
 	#region slave
+
+	public class SlaveSeparate : Form {
+		protected ItemTemplate main;
+
+		public SlaveSeparate(ItemTemplate main) {
+			this.main = main;
+			this.Name = "SlaveSeparate";
+			this.Text = "SlaveSeparate";
+			this.BackColor = Color.Pink;
+		}
+    }
 
 	public class SlaveTransient : Transient {
 

@@ -1,0 +1,137 @@
+using System;
+using System.ComponentModel;
+using System.Threading;
+using System.Windows.Forms;
+using CbModel;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	/// <summary>
+	/// One window thread for the whole run, as the program has, and one server stand-in on a
+	/// loopback port. ItemFactory keeps the first dictionary for the life of the process, so the
+	/// first user logs in here and stays.
+	/// </summary>
+	public static class Ui
+	{
+		private static Form form;
+		public static readonly SdServer.Server Server = new SdServer.Server(0);
+		private static MainModel first;
+		private static Exception failure;
+		// What the dictionary reports of a handler that threw.
+		private static readonly System.IO.StringWriter errors = new System.IO.StringWriter();
+
+		static Ui()
+		{
+			Server.Start();
+			Console.SetError(System.IO.TextWriter.Synchronized(errors));
+			ManualResetEvent ready = new ManualResetEvent(false);
+			Form window = null;
+			Thread t = new Thread(delegate()
+			{
+				window = new Form();
+				IntPtr handle = window.Handle;
+				Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { failure = e.Exception; };
+				ready.Set();
+				Application.Run();
+			});
+			t.SetApartmentState(ApartmentState.STA);
+			t.IsBackground = true;
+			t.Start();
+			ready.WaitOne();
+			form = window;
+		}
+
+		public static ISynchronizeInvoke Sync { get { return form; } }
+
+		public static T Run<T>(Func<T> f)
+		{
+			return (T)form.Invoke(f);
+		}
+
+		public static void Run(Action a)
+		{
+			form.Invoke(a);
+		}
+
+		public static void WaitFor(Func<bool> condition, int timeout = 15000)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(timeout);
+			while (!Run(condition))
+			{
+				if (failure != null)
+					throw new Exception("failed on the window thread", failure);
+				if (errors.ToString().Length > 0)
+					throw new Exception(errors.ToString());
+				if (DateTime.Now > end)
+					throw new TimeoutException("condition not met");
+				Thread.Sleep(50);
+			}
+		}
+
+		public static MainModel LogIn(string name, string email)
+		{
+			if (first == null)
+				first = Open("First", "first@example.com");
+			return Open(name, email);
+		}
+
+		private static MainModel Open(string name, string email)
+		{
+			bool started = false;
+			MainModel m = Run(delegate
+			{
+				MainModel model = new MainModel();
+				model.SynchronizingObject = form;
+				model.Started += delegate { started = true; };
+				model.Start(name, email, "localhost", Server.Port.ToString());
+				return model;
+			});
+			WaitFor(() => started);
+			return m;
+		}
+
+		/// <summary>
+		/// Makes a place and has the given users join it; returns each user's copy of it.
+		/// </summary>
+		public static Place[] Join(string placeName, params MainModel[] users)
+		{
+			MainModel first = users[0];
+			Run(() => first.CreatePlace(placeName));
+			Place[] copies = new Place[users.Length];
+			for (int i = 0; i < users.Length; i++)
+			{
+				MainModel user = users[i];
+				Place joined = null;
+				PlaceEventHandler handler = delegate(object s, PlaceEventArgs e) { if (e.Place.Name == placeName) joined = e.Place; };
+				WaitFor(() => Find(user, placeName) != null);
+				Run(delegate
+				{
+					user.Owner.SubscribedPlace += handler;
+					user.Owner.SubscribePlace(Find(user, placeName));
+				});
+				WaitFor(() => joined != null);
+				copies[i] = joined;
+			}
+			return copies;
+		}
+
+		public static Place Find(MainModel user, string placeName)
+		{
+			foreach (Place p in user.Places)
+				if (p.Name == placeName)
+					return p;
+			return null;
+		}
+
+		public static Item ItemOf(Place place, string type, bool master)
+		{
+			foreach (Item i in place.Items)
+				if (i.Type == type && i.Master == master)
+					return i;
+			return null;
+		}
+	}
+}
