@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CbModel;
@@ -61,20 +62,33 @@ namespace Tests
 			DateTime end = DateTime.Now.AddMilliseconds(timeout);
 			while (!Run(condition))
 			{
-				if (failure != null)
-					throw new Exception("failed on the window thread", failure);
-				if (errors.ToString().Length > 0)
-					throw new Exception(errors.ToString());
+				Exception failed = failure;
+				failure = null;
+				if (failed != null)
+					throw new Exception("failed on the window thread", failed);
+				string reported = errors.ToString();
+				errors.GetStringBuilder().Clear();
+				if (reported.Length > 0)
+					throw new Exception(reported);
 				if (DateTime.Now > end)
 					throw new TimeoutException("condition not met");
 				Thread.Sleep(50);
 			}
 		}
 
+		public static MainModel First
+		{
+			get
+			{
+				if (first == null)
+					first = Open("First", "first@example.com");
+				return first;
+			}
+		}
+
 		public static MainModel LogIn(string name, string email)
 		{
-			if (first == null)
-				first = Open("First", "first@example.com");
+			MainModel keep = First;
 			return Open(name, email);
 		}
 
@@ -123,6 +137,30 @@ namespace Tests
 			foreach (Place p in user.Places)
 				if (p.Name == placeName)
 					return p;
+			return null;
+		}
+
+		/// <summary>
+		/// The item type behind a model Item, which the program reaches only through IItem.
+		/// </summary>
+		public static object Inner(Item item)
+		{
+			return typeof(Item).GetField("item", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(item);
+		}
+
+		public static Form OpenForm(string typeName)
+		{
+			foreach (Form f in Application.OpenForms)
+				if (f.GetType().Name == typeName)
+					return f;
+			return null;
+		}
+
+		public static Control Find(Control parent, Type type)
+		{
+			foreach (Control c in parent.Controls)
+				if (type.IsInstanceOfType(c))
+					return c;
 			return null;
 		}
 

@@ -98,6 +98,11 @@ namespace GroupLab.Networking
 		private readonly object sending = new object();
 		private static readonly Hashtable patterns = Hashtable.Synchronized(new Hashtable());
 		private Thread dispatcher;
+		// The open dictionaries of this process, and the number of the last change applied here:
+		// a notification waits until every other copy of the same server in the process has the
+		// change too, so that all of them answer alike in its handlers.
+		private static readonly ArrayList open = new ArrayList();
+		private long applied;
 		private TcpClient client;
 		private BinaryWriter writer;
 
@@ -120,6 +125,7 @@ namespace GroupLab.Networking
 			lock (syncRoot)
 			{
 				Id = r.ReadString();
+				applied = r.ReadInt64();
 				entries.Clear();
 				pending.Clear();
 				for (int n = r.ReadInt32(); n > 0; n--)
@@ -127,6 +133,8 @@ namespace GroupLab.Networking
 				client = c;
 				writer = new BinaryWriter(c.GetStream());
 			}
+			lock (open)
+				open.Add(this);
 			new Thread(delegate() { Receive(c, r); }) { IsBackground = true }.Start();
 			Post(delegate { if (Opened != null) Opened(this, EventArgs.Empty); });
 		}
@@ -232,11 +240,12 @@ namespace GroupLab.Networking
 			{
 				while (r.ReadByte() == Wire.Change)
 				{
+					long change = r.ReadInt64();
 					string path = r.ReadString();
 					object value = Decode(Wire.ReadBytes(r));
 					object previous = Decode(Wire.ReadBytes(r));
 					bool existed = r.ReadBoolean();
-					Changed(path, value, previous, existed, r.ReadBoolean());
+					Changed(change, path, value, previous, existed, r.ReadBoolean());
 				}
 			}
 			catch (Exception) { }
@@ -246,11 +255,16 @@ namespace GroupLab.Networking
 				client = null;
 				writer = null;
 			}
+			lock (open)
+			{
+				open.Remove(this);
+				Monitor.PulseAll(open);
+			}
 			c.Close();
 			Post(delegate { if (Disconnected != null) Disconnected(this, new DisconnectedEventArgs()); });
 		}
 
-		private void Changed(string path, object value, object previous, bool existed, bool mine)
+		private void Changed(long change, string path, object value, object previous, bool existed, bool mine)
 		{
 			SubscriptionNotification reason = value == null ? SubscriptionNotification.Removed
 				: existed ? SubscriptionNotification.ValueChanged : SubscriptionNotification.Added;
@@ -266,12 +280,17 @@ namespace GroupLab.Networking
 					pending.Remove(path);
 					if (value == null) entries.Remove(path); else entries[path] = value;
 				}
+				lock (open)
+				{
+					applied = change;
+					Monitor.PulseAll(open);
+				}
 				foreach (Subscription s in subscriptions)
 					if (s.Enabled && Matches(s.Pattern, path, value ?? previous))
 					{
 						SubscriptionEventArgs e = new SubscriptionEventArgs(path, value, previous, reason);
 						Subscription target = s;
-						Post(delegate { target.Raise(e); });
+						Post(delegate { target.Raise(e); }, change);
 					}
 			}
 		}
@@ -304,9 +323,14 @@ namespace GroupLab.Networking
 		/// </summary>
 		private void Post(ThreadStart action)
 		{
+			Post(action, 0);
+		}
+
+		private void Post(ThreadStart action, long change)
+		{
 			lock (events)
 			{
-				events.Enqueue(action);
+				events.Enqueue(new object[] { action, change });
 				if (dispatcher == null)
 				{
 					dispatcher = new Thread(Dispatch) { IsBackground = true };
@@ -320,12 +344,14 @@ namespace GroupLab.Networking
 		{
 			while (true)
 			{
-				ThreadStart action;
+				object[] next;
 				lock (events)
 				{
 					while (events.Count == 0) Monitor.Wait(events);
-					action = (ThreadStart)events.Dequeue();
+					next = (object[])events.Dequeue();
 				}
+				ThreadStart action = (ThreadStart)next[0];
+				WaitForPeers((long)next[1]);
 				ThreadStart reported = delegate
 				{
 					try { action(); }
@@ -334,6 +360,22 @@ namespace GroupLab.Networking
 				ISynchronizeInvoke so = SynchronizingObject;
 				if (so != null) so.BeginInvoke(reported, null); else reported();
 			}
+		}
+
+		private void WaitForPeers(long change)
+		{
+			DateTime end = DateTime.Now.AddSeconds(2);
+			lock (open)
+				while (DateTime.Now < end && Behind(change))
+					Monitor.Wait(open, 100);
+		}
+
+		private bool Behind(long change)
+		{
+			foreach (SharedDictionary d in open)
+				if (d.Url == Url && d.applied < change)
+					return true;
+			return false;
 		}
 
 		private static bool IsPattern(string path)

@@ -25,6 +25,7 @@ namespace SdServer
 		private readonly TcpListener listener;
 		private readonly Hashtable entries = new Hashtable();
 		private readonly ArrayList clients = new ArrayList();
+		private long sequence;
 
 		public Server(int port)
 		{
@@ -72,6 +73,7 @@ namespace SdServer
 				lock (entries)
 				{
 					me.Writer.Write(Guid.NewGuid().ToString());
+					me.Writer.Write(sequence);
 					me.Writer.Write(entries.Count);
 					foreach (DictionaryEntry d in entries)
 					{
@@ -111,11 +113,13 @@ namespace SdServer
 				return;
 			byte[] previous = (byte[])entries[path];
 			if (value == null) entries.Remove(path); else entries[path] = value;
+			sequence++;
 			foreach (Client c in clients)
 			{
 				try
 				{
 					c.Writer.Write(Wire.Change);
+					c.Writer.Write(sequence);
 					c.Writer.Write(path);
 					Wire.WriteBytes(c.Writer, value);
 					Wire.WriteBytes(c.Writer, previous);
