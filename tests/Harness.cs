@@ -148,6 +148,11 @@ namespace Tests
 			return typeof(Item).GetField("item", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(item);
 		}
 
+		public static GroupLab.Networking.SharedDictionary Dictionary(object holder)
+		{
+			return (GroupLab.Networking.SharedDictionary)holder.GetType().GetField("sd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(holder);
+		}
+
 		public static Form OpenForm(string typeName)
 		{
 			foreach (Form f in Application.OpenForms)

@@ -147,7 +147,7 @@ namespace Tests
 			Ui.Run(() => attic[1].CreateItem("Presence"));
 			Ui.WaitFor(() => Ui.ItemOf(attic[0], "Presence", false) != null);
 			// The connection drops without Stop: the server removes what it ties to it.
-			SharedDictionary sd = (SharedDictionary)typeof(MainModel).GetField("sd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bob);
+			SharedDictionary sd = Ui.Dictionary(bob);
 			Ui.Run(() => bob.SynchronizingObject = null);
 			sd.Close();
 			Ui.WaitFor(() => Ui.ItemOf(attic[0], "Presence", false) == null);
@@ -282,7 +282,7 @@ namespace Tests
 			Ui.Run(() => yard.CreateItem("Presence"));
 			Ui.WaitFor(() => Ui.ItemOf(yard, "Presence", true) != null);
 			Item presence = Ui.ItemOf(yard, "Presence", true);
-			SharedDictionary sd = (SharedDictionary)typeof(Place).GetField("sd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(yard);
+			SharedDictionary sd = Ui.Dictionary(yard);
 			string me = ann.Owner.Key;
 			Ui.Run(delegate
 			{

@@ -1,0 +1,212 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Windows.Forms;
+using CbModel;
+using GroupLab.Networking;
+using PresenceItem;
+using Xunit;
+
+namespace Tests
+{
+	[Serializable]
+	public class Samples : Collabrary.IWaveform
+	{
+		public override string ToString() { return "samples"; }
+	}
+
+	public class PresenceTests
+	{
+		/// <summary>
+		/// Ann's presence in a place she shares with Bob: her own copy, then Bob's.
+		/// </summary>
+		private static Item[] TwoCopies(string placeName)
+		{
+			MainModel ann = Ui.LogIn("Ann", placeName + "ann@example.com");
+			MainModel bob = Ui.LogIn("Bob", placeName + "bob@example.com");
+			Place[] place = Ui.Join(placeName, ann, bob);
+			Ui.Run(() => place[0].CreateItem("Presence"));
+			Ui.WaitFor(() => Ui.ItemOf(place[0], "Presence", true) != null && Ui.ItemOf(place[1], "Presence", false) != null);
+			return new Item[] { Ui.ItemOf(place[0], "Presence", true), Ui.ItemOf(place[1], "Presence", false) };
+		}
+
+		private static PresenceItem.PresenceItem Presence(Item item)
+		{
+			return (PresenceItem.PresenceItem)Ui.Inner(item);
+		}
+
+		[Fact]
+		public void TileBandFollowsFocusAndStatus()
+		{
+			Item[] copies = TwoCopies("Band");
+			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			Control tile = Ui.Run(() => copies[1].GetTile(15));
+			Ui.WaitFor(() => tile.Height == 15);
+			PictureBox picture = (PictureBox)Ui.Find(tile, typeof(PictureBox));
+			Label name = (Label)Ui.Find(Ui.Find(tile, typeof(Panel)), typeof(Label));
+			Assert.False(picture.Visible);
+			Assert.Equal("Ann", name.Text);
+			Ui.Run(() => copies[1].GetTile(3));
+			Ui.WaitFor(() => tile.Height == 5);
+			Assert.Equal("", name.Text);
+			Ui.Run(() => copies[1].GetTile(100));
+			Ui.WaitFor(() => tile.Height == 100);
+			Assert.True(picture.Visible);
+			Ui.Run(() => owner.Status = "Away");
+			Ui.WaitFor(() => name.BackColor == viewer.Colour.AwayColour);
+		}
+
+		[Fact]
+		public void OwnersTransientWritesReachTheViewer()
+		{
+			Item[] copies = TwoCopies("Hallway");
+			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			Ui.Run(delegate
+			{
+				Control transient = copies[0].GetTransientFocus(new Size(200, 150));
+				Assert.Equal("MasterTransient", transient.GetType().Name);
+				((ComboBox)Ui.Find(transient, typeof(ComboBox))).SelectedItem = "Busy";
+				Ui.Find(transient, typeof(RichTextBox)).Text = "at lunch";
+			});
+			Ui.WaitFor(() => viewer.Status == "Busy" && viewer.Message == "at lunch");
+			Control shown = Ui.Run(() => copies[1].GetTransientFocus(new Size(200, 150)));
+			Ui.WaitFor(() => Ui.Find(shown, typeof(Label)) != null);
+			string texts = Ui.Run(delegate { string t = ""; foreach (Control c in shown.Controls) t += c.Text + "|"; return t; });
+			Assert.Contains("|Busy|", "|" + texts);
+			Assert.Contains("|at lunch|", "|" + texts);
+
+			string file = Path.Combine(Path.GetTempPath(), "presence-picture.png");
+			using (Bitmap red = new Bitmap(300, 200))
+			{
+				using (Graphics g = Graphics.FromImage(red))
+					g.Clear(Color.Red);
+				red.Save(file, ImageFormat.Png);
+			}
+			bool pictureChanged = false;
+			Ui.Run(delegate
+			{
+				viewer.PictureChanged += delegate { pictureChanged = true; };
+				owner.SetPicture(file);
+				owner.logPictureChange(file);
+			});
+			Ui.WaitFor(() => pictureChanged);
+			Bitmap picture = (Bitmap)Ui.Run(() => viewer.GetPicture(new Size(152, 132)));
+			Assert.Equal(152, picture.Width);
+			Assert.True(picture.GetPixel(70, 50).R > 200 && picture.GetPixel(70, 50).G < 60);
+			Map log = (Map)Ui.Dictionary(owner)[copies[0].Place.Key + "/pictureFile"];
+			Assert.Equal(file, log["picture"]);
+			Assert.Equal("Ann", log["person"]);
+		}
+
+		[Fact]
+		public void ActivatedSubItemStartsOnEveryCopy()
+		{
+			Item[] copies = TwoCopies("Study");
+			PresenceItem.PresenceItem viewer = Presence(copies[1]);
+			string activated = null, deactivated = null;
+			CheckBox video = null;
+			Ui.Run(delegate
+			{
+				viewer.ItemActivated += delegate(object s, PresenceItemEventArgs e) { activated = e.ItemName; };
+				viewer.ItemDeActivated += delegate(object s, PresenceItemEventArgs e) { deactivated = e.ItemName; };
+				copies[1].SeparateItem();
+				copies[0].SeparateItem();
+				foreach (Control panel in Ui.OpenForm("MasterSeparate").Controls)
+					foreach (Control c in panel.Controls)
+						if (c is CheckBox && c.Name == "Video")
+							video = (CheckBox)c;
+				video.Checked = true;
+			});
+			Ui.WaitFor(() => activated == "Video");
+			Assert.IsType<VideoItem>(viewer.ActiveItems["Video"]);
+			Assert.IsType<NameItem>(viewer.ActiveItems[viewer.DefaultItem]);
+			Assert.Equal(1, Ui.Run(() => Ui.OpenForm("SlaveSeparate").Controls.Count));
+			Ui.Run(() => video.Checked = false);
+			Ui.WaitFor(() => deactivated == "Video");
+			Assert.False(viewer.IsActive("Video"));
+			Assert.Equal(0, Ui.Run(() => Ui.OpenForm("SlaveSeparate").Controls.Count));
+			Ui.Run(delegate
+			{
+				Ui.OpenForm("SlaveSeparate").Close();
+				Ui.OpenForm("MasterSeparate").Close();
+			});
+		}
+
+		[Fact]
+		public void VideoFramesAndBigVideoReachTheViewer()
+		{
+			Item[] copies = TwoCopies("Studio");
+			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			bool image = false, big = false;
+			Ui.Run(delegate
+			{
+				viewer.ImageChanged += delegate { image = true; };
+				viewer.BigImageChanged += delegate { big = true; };
+			});
+			Ui.WaitFor(() => image);
+			Bitmap frame = (Bitmap)Ui.Run(() => viewer.GetImage(new Size(150, 79)));
+			Assert.InRange(frame.GetPixel(2, 2).G, 78, 102);
+
+			Ui.Run(() => viewer.RequestBigVideo());
+			Ui.WaitFor(() => viewer.NumVideoRequests == 1 && owner.NumVideoRequests == 1);
+			Ui.Run(() => owner.AllowBigVideo = true);
+			Ui.WaitFor(() => big);
+			Assert.True(viewer.AllowBigVideo);
+			Assert.Equal(200, Ui.Run(() => viewer.GetBigImage(new Size(200, 200))).Width);
+			Ui.Run(() => viewer.ReleaseBigVideo());
+			Ui.WaitFor(() => owner.NumVideoRequests == 0);
+		}
+
+		[Fact]
+		public void IdleTrackerGoesIdleAndBackOnInput()
+		{
+			bool idle = false, active = false;
+			IdleInputTracker tracker = Ui.Run(delegate
+			{
+				IdleInputTracker t = new IdleInputTracker(100, 1000);
+				t.InputIdle += delegate { idle = true; };
+				t.InputActive += delegate { active = true; };
+				return t;
+			});
+			Ui.WaitFor(() => idle);
+			Assert.False(active);
+			Process.Start("xdotool", "mousemove_relative 5 5").WaitForExit();
+			Ui.WaitFor(() => active);
+			Ui.Run(() => tracker.Enabled = false);
+		}
+
+		[Fact]
+		public void AudioReachesTheOwnersSpeaker()
+		{
+			Item[] copies = TwoCopies("Music");
+			StringWriter heard = new StringWriter();
+			TextWriterTraceListener listener = new TextWriterTraceListener(heard);
+			Trace.Listeners.Add(listener);
+			Ui.Run(() => Presence(copies[1]).SendAudio(new Samples()));
+			Ui.WaitFor(delegate { listener.Flush(); return heard.ToString().Contains("Speaker plays samples"); });
+			Trace.Listeners.Remove(listener);
+		}
+
+		[Fact]
+		public void NimbusAndFocusGiveAwareness()
+		{
+			Item[] copies = TwoCopies("Garden");
+			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			Ui.Run(delegate
+			{
+				owner.Nimbus = 50;
+				viewer.Nimbus = 10;
+			});
+			Ui.WaitFor(() => viewer.Nimbus == 50);
+			Ui.Run(() => viewer.UserFocus = 80);
+			Ui.WaitFor(() => viewer.UserFocus == 80);
+			Assert.Equal(40, viewer.Awareness);
+			Assert.Equal(50, owner.Nimbus);
+			Assert.Equal("Garden", viewer.PlaceName);
+			Assert.Equal("Ann", viewer.OwnerName);
+			Assert.Equal(100, viewer.OwnerAwareness);
+		}
+	}
+}
