@@ -29,7 +29,6 @@ namespace Client
 		[STAThread]
 		public static void Main(string[] args)
 		{
-			Application.ThreadException += delegate(object s, System.Threading.ThreadExceptionEventArgs e) { Console.Error.WriteLine(e.Exception); };
 			Application.Run(new BarForm(args));
 		}
 
