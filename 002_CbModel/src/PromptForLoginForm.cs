@@ -45,17 +45,17 @@ namespace CbModel
 			Button okBtn = new Button();
 			okBtn.Text = "OK";
 			okBtn.DialogResult = DialogResult.OK;
-			okBtn.Location = new Point(96, 96);
+			okBtn.Location = new Point(200, 96);
 			Button cancelBtn = new Button();
 			cancelBtn.Text = "Cancel";
 			cancelBtn.DialogResult = DialogResult.Cancel;
-			cancelBtn.Location = new Point(184, 96);
+			cancelBtn.Location = new Point(288, 96);
 			this.Controls.Add(okBtn);
 			this.Controls.Add(cancelBtn);
 			this.AcceptButton = okBtn;
 			this.CancelButton = cancelBtn;
 
-			this.ClientSize = new Size(272, 128);
+			this.ClientSize = new Size(370, 128);
 			this.FormBorderStyle = FormBorderStyle.FixedDialog;
 			this.StartPosition = FormStartPosition.CenterScreen;
 			this.Text = "Log in";
@@ -66,10 +66,10 @@ namespace CbModel
 			Label label = new Label();
 			label.Text = caption;
 			label.Location = new Point(8, top);
-			label.Size = new Size(88, 24);
+			label.Size = new Size(150, 24);
 			TextBox box = new TextBox();
-			box.Location = new Point(96, top);
-			box.Size = new Size(168, 20);
+			box.Location = new Point(160, top);
+			box.Size = new Size(200, 20);
 			this.Controls.Add(label);
 			this.Controls.Add(box);
 			return box;
