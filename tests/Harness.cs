@@ -27,7 +27,6 @@ namespace Tests
 		static Ui()
 		{
 			Server.Start();
-			Console.SetError(System.IO.TextWriter.Synchronized(errors));
 			ManualResetEvent ready = new ManualResetEvent(false);
 			Form window = null;
 			Thread t = new Thread(delegate()
@@ -43,6 +42,7 @@ namespace Tests
 			t.Start();
 			ready.WaitOne();
 			form = window;
+			Console.SetError(System.IO.TextWriter.Synchronized(errors));
 		}
 
 		public static ISynchronizeInvoke Sync { get { return form; } }

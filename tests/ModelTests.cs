@@ -221,6 +221,42 @@ namespace Tests
 		}
 
 		[Fact]
+		public void DeclinedInvitationGoesWithoutJoining()
+		{
+			MainModel ann = Ui.LogIn("Ann", "ann12@example.com");
+			MainModel bob = Ui.LogIn("Bob", "bob12@example.com");
+			Place nook = Ui.Join("Nook", bob)[0];
+			Place invited = null, uninvited = null, joined = null;
+			Ui.Run(delegate
+			{
+				ann.Owner.InvitedPlace += delegate(object s, PlaceEventArgs e) { invited = e.Place; };
+				ann.Owner.UninvitedPlace += delegate(object s, PlaceEventArgs e) { uninvited = e.Place; };
+				ann.Owner.SubscribedPlace += delegate(object s, PlaceEventArgs e) { joined = e.Place; };
+				Map invitation = new Map();
+				invitation["type"] = "invitation";
+				invitation["owner"] = bob.Owner.Key;
+				invitation["place"] = nook.Key;
+				invitation["inviter"] = bob.Owner.Key;
+				invitation["invitee"] = ann.Owner.Key;
+				Ui.Dictionary(bob)[nook.Key + "/invited/" + Guid.NewGuid()] = invitation;
+			});
+			Ui.WaitFor(() => invited != null);
+			Assert.Equal("Invitation to Nook from Bob", Ui.Run(() => ann.Owner.Invitation(invited).GetTile(30).Text));
+			Ui.Run(delegate
+			{
+				Control transient = ann.Owner.Invitation(invited).GetTransientFocus(new System.Drawing.Size(200, 100));
+				foreach (Control c in transient.Controls)
+					foreach (Control b in c.Controls)
+						if (b.Text == "Decline")
+							((Button)b).PerformClick();
+			});
+			Ui.WaitFor(() => uninvited != null);
+			System.Threading.Thread.Sleep(300);
+			Assert.Null(joined);
+			Assert.Equal(1, Ui.Run(() => nook.NumPeople));
+		}
+
+		[Fact]
 		public void StopDeletesTheOwnersItemsAndShowsOffline()
 		{
 			MainModel ann = Ui.LogIn("Ann", "ann9@example.com");

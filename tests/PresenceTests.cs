@@ -160,21 +160,43 @@ namespace Tests
 		}
 
 		[Fact]
-		public void IdleTrackerGoesIdleAndBackOnInput()
+		public void IdleOwnerTurnsAwayAndBackButABusyOneStaysBusy()
 		{
-			bool idle = false, active = false;
-			IdleInputTracker tracker = Ui.Run(delegate
-			{
-				IdleInputTracker t = new IdleInputTracker(100, 1000);
-				t.InputIdle += delegate { idle = true; };
-				t.InputActive += delegate { active = true; };
-				return t;
-			});
-			Ui.WaitFor(() => idle);
-			Assert.False(active);
+			Item[] copies = TwoCopies("Veranda");
+			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			// The owner's tracker waits 300000 ms; a short timeout stands in for it.
+			IdleInputTracker idle = (IdleInputTracker)typeof(PresenceItem.PresenceItem)
+				.GetField("idle", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
+			Ui.Run(() => idle.Interval = 2000);
+			Ui.WaitFor(() => viewer.Status == "Away");
 			Process.Start("xdotool", "mousemove_relative 5 5").WaitForExit();
-			Ui.WaitFor(() => active);
-			Ui.Run(() => tracker.Enabled = false);
+			Ui.WaitFor(() => viewer.Status == "Online");
+
+			Ui.Run(() => owner.Status = "Busy");
+			System.Threading.Thread.Sleep(3500);
+			Process.Start("xdotool", "mousemove_relative -- -5 -5").WaitForExit();
+			System.Threading.Thread.Sleep(1500);
+			Assert.Equal("Busy", Ui.Run(() => viewer.Status));
+		}
+
+		[Fact]
+		public void OwnersCameraStopsBelowVideoNimbusAndStartsAgain()
+		{
+			Item[] copies = TwoCopies("Cellar");
+			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			int frames = 0;
+			Ui.Run(delegate
+			{
+				viewer.ImageChanged += delegate { frames++; };
+				owner.Nimbus = 50;
+			});
+			Ui.WaitFor(() => viewer.Nimbus == 50);
+			System.Threading.Thread.Sleep(300);
+			Ui.Run(() => frames = 0);
+			System.Threading.Thread.Sleep(2500);
+			Assert.Equal(0, Ui.Run(() => frames));
+			Ui.Run(() => owner.Nimbus = 100);
+			Ui.WaitFor(() => frames > 0);
 		}
 
 		[Fact]
