@@ -157,11 +157,7 @@ namespace GroupLab.Networking
 				{
 					if (!IsPattern(path))
 						return entries[path];
-					ArrayList found = new ArrayList();
-					foreach (DictionaryEntry d in entries)
-						if (Matches(path, (string)d.Key, d.Value))
-							found.Add(new Entry((string)d.Key, d.Value));
-					return found;
+					return Found(path);
 				}
 			}
 			set
@@ -190,10 +186,7 @@ namespace GroupLab.Networking
 			{
 				if (!IsPattern(pattern))
 					return entries.Contains(pattern);
-				foreach (DictionaryEntry d in entries)
-					if (Matches(pattern, (string)d.Key, d.Value))
-						return true;
-				return false;
+				return Found(pattern).Count > 0;
 			}
 		}
 
@@ -205,9 +198,8 @@ namespace GroupLab.Networking
 				if (!IsPattern(pattern))
 					paths.Add(pattern);
 				else
-					foreach (DictionaryEntry d in entries)
-						if (Matches(pattern, (string)d.Key, d.Value))
-							paths.Add(d.Key);
+					foreach (Entry e in Found(pattern))
+						paths.Add(e.Path);
 				foreach (string p in paths)
 				{
 					entries.Remove(p);
@@ -224,14 +216,25 @@ namespace GroupLab.Networking
 			lock (syncRoot)
 			{
 				subscriptions.Add(s);
-				foreach (DictionaryEntry d in entries)
-					if (Matches(s.Pattern, (string)d.Key, d.Value))
-					{
-						SubscriptionEventArgs e = new SubscriptionEventArgs((string)d.Key, d.Value, null, SubscriptionNotification.Added);
-						Post(delegate { s.Raise(e); });
-					}
+				foreach (Entry found in Found(s.Pattern))
+				{
+					SubscriptionEventArgs e = new SubscriptionEventArgs(found.Path, found.Value, null, SubscriptionNotification.Added);
+					Post(delegate { s.Raise(e); });
+				}
 				Post(delegate { s.RaiseChanged(new SubscriptionChangedEventArgs(SubscriptionNotification.Added)); });
 			}
+		}
+
+		/// <summary>
+		/// The entries that match a pattern; the caller holds SyncRoot.
+		/// </summary>
+		private ArrayList Found(string pattern)
+		{
+			ArrayList found = new ArrayList();
+			foreach (DictionaryEntry d in entries)
+				if (Matches(pattern, (string)d.Key, d.Value))
+					found.Add(new Entry((string)d.Key, d.Value));
+			return found;
 		}
 
 		private void Receive(TcpClient c, BinaryReader r)
