@@ -132,6 +132,20 @@ namespace Tests
 			return copies;
 		}
 
+		/// <summary>
+		/// Ann's presence in a place she shares with Bob: her copy of the place, then his, once
+		/// the presence is in both.
+		/// </summary>
+		public static Place[] WithPresence(string placeName, out MainModel ann, out MainModel bob)
+		{
+			ann = LogIn("Ann", placeName + "ann@example.com");
+			bob = LogIn("Bob", placeName + "bob@example.com");
+			Place[] place = Join(placeName, ann, bob);
+			Run(() => place[0].CreateItem("Presence"));
+			WaitFor(() => ItemOf(place[0], "Presence", true) != null && ItemOf(place[1], "Presence", false) != null);
+			return place;
+		}
+
 		public static Place Find(MainModel user, string placeName)
 		{
 			foreach (Place p in user.Places)

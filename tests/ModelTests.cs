@@ -141,17 +141,14 @@ namespace Tests
 		[Fact]
 		public void AQuittingUsersItemsGo()
 		{
-			MainModel ann = Ui.LogIn("Ann", "ann6@example.com");
-			MainModel bob = Ui.LogIn("Bob", "bob6@example.com");
-			Place[] attic = Ui.Join("Attic", ann, bob);
-			Ui.Run(() => attic[1].CreateItem("Presence"));
-			Ui.WaitFor(() => Ui.ItemOf(attic[0], "Presence", false) != null);
+			MainModel ann, bob;
+			Place[] attic = Ui.WithPresence("Attic", out ann, out bob);
 			// The connection drops without Stop: the server removes what it ties to it.
-			SharedDictionary sd = Ui.Dictionary(bob);
-			Ui.Run(() => bob.SynchronizingObject = null);
+			SharedDictionary sd = Ui.Dictionary(ann);
+			Ui.Run(() => ann.SynchronizingObject = null);
 			sd.Close();
-			Ui.WaitFor(() => Ui.ItemOf(attic[0], "Presence", false) == null);
-			Ui.WaitFor(() => ann.GetPerson(bob.Owner.Key).Status == "Offline");
+			Ui.WaitFor(() => Ui.ItemOf(attic[1], "Presence", false) == null);
+			Ui.WaitFor(() => bob.GetPerson(ann.Owner.Key).Status == "Offline");
 		}
 
 		[Fact]
@@ -176,12 +173,9 @@ namespace Tests
 		[Fact]
 		public void InvitationIsAcceptedFromItsTransient()
 		{
-			MainModel ann = Ui.LogIn("Ann", "ann8@example.com");
-			MainModel bob = Ui.LogIn("Bob", "bob8@example.com");
-			Place[] lab = Ui.Join("Lab8", ann, bob);
+			MainModel ann, bob;
+			Place[] lab = Ui.WithPresence("Lab8", out ann, out bob);
 			Place den = Ui.Join("Den8", bob)[0];
-			Ui.Run(() => lab[0].CreateItem("Presence"));
-			Ui.WaitFor(() => Ui.ItemOf(lab[1], "Presence", false) != null);
 
 			Place invited = null, uninvited = null, joined = null;
 			Ui.Run(delegate
@@ -259,22 +253,19 @@ namespace Tests
 		[Fact]
 		public void StopDeletesTheOwnersItemsAndShowsOffline()
 		{
-			MainModel ann = Ui.LogIn("Ann", "ann9@example.com");
-			MainModel bob = Ui.LogIn("Bob", "bob9@example.com");
-			Place[] shed = Ui.Join("Shed", ann, bob);
-			Ui.Run(() => shed[1].CreateItem("Presence"));
-			Ui.WaitFor(() => Ui.ItemOf(shed[0], "Presence", false) != null);
-			Person seen = Ui.Run(() => ann.GetPerson(bob.Owner.Key));
+			MainModel ann, bob;
+			Place[] shed = Ui.WithPresence("Shed", out ann, out bob);
+			Person seen = Ui.Run(() => bob.GetPerson(ann.Owner.Key));
 			bool stopped = false, statusChanged = false;
 			Ui.Run(delegate
 			{
-				bob.Stopped += delegate { stopped = true; };
+				ann.Stopped += delegate { stopped = true; };
 				seen.StatusChanged += delegate { statusChanged = true; };
-				bob.Stop();
+				ann.Stop();
 			});
 			Ui.WaitFor(() => stopped && statusChanged);
 			Assert.Equal("Offline", Ui.Run(() => seen.Status));
-			Ui.WaitFor(() => Ui.ItemOf(shed[0], "Presence", false) == null);
+			Ui.WaitFor(() => Ui.ItemOf(shed[1], "Presence", false) == null);
 		}
 
 		[Fact]

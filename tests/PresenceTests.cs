@@ -24,11 +24,8 @@ namespace Tests
 		/// </summary>
 		private static Item[] TwoCopies(string placeName)
 		{
-			MainModel ann = Ui.LogIn("Ann", placeName + "ann@example.com");
-			MainModel bob = Ui.LogIn("Bob", placeName + "bob@example.com");
-			Place[] place = Ui.Join(placeName, ann, bob);
-			Ui.Run(() => place[0].CreateItem("Presence"));
-			Ui.WaitFor(() => Ui.ItemOf(place[0], "Presence", true) != null && Ui.ItemOf(place[1], "Presence", false) != null);
+			MainModel ann, bob;
+			Place[] place = Ui.WithPresence(placeName, out ann, out bob);
 			return new Item[] { Ui.ItemOf(place[0], "Presence", true), Ui.ItemOf(place[1], "Presence", false) };
 		}
 
