@@ -194,9 +194,8 @@ namespace Client
 			placePanels.Remove(e.Place.Key);
 			if (panel != null)
 				bar.Controls.Remove(panel);
-			foreach (Place p in new ArrayList(joinedPlaces.Items))
-				if (p == e.Place)
-					joinedPlaces.Items.Remove(p);
+			// Place equality is by key, so the owner's new copy finds the listed one.
+			joinedPlaces.Items.Remove(e.Place);
 		}
 
 		private void owner_InvitedPlace(object sender, PlaceEventArgs e)
