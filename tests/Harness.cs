@@ -13,7 +13,7 @@ namespace Tests
 	/// <summary>
 	/// One window thread for the whole run, as the program has, and one server stand-in on a
 	/// loopback port. ItemFactory keeps the first dictionary for the life of the process, so the
-	/// first user logs in here and stays.
+	/// first user logs in here, makes the factory and stays.
 	/// </summary>
 	public static class Ui
 	{
@@ -81,7 +81,11 @@ namespace Tests
 			get
 			{
 				if (first == null)
+				{
 					first = Open("First", "first@example.com");
+					// Makes the item factory from this user's dictionary, whatever test runs first.
+					Run(() => first.ItemTypes);
+				}
 				return first;
 			}
 		}
