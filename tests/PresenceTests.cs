@@ -48,9 +48,15 @@ namespace Tests
 			Ui.Run(() => copies[1].GetTile(3));
 			Ui.WaitFor(() => tile.Height == 5);
 			Assert.Equal("", name.Text);
+			Ui.Run(() => copies[1].GetTile(50));
+			Ui.WaitFor(() => tile.Height == 50);
+			Assert.Equal("Ann", name.Text);
+			Ui.Run(() => copies[1].GetTile(3));
+			Ui.WaitFor(() => tile.Height == 5);
 			Ui.Run(() => copies[1].GetTile(100));
 			Ui.WaitFor(() => tile.Height == 100);
 			Assert.True(picture.Visible);
+			Assert.Equal("Ann", name.Text);
 			Ui.Run(() => owner.Status = "Away");
 			Ui.WaitFor(() => name.BackColor == viewer.Colour.AwayColour);
 		}
@@ -104,31 +110,60 @@ namespace Tests
 			PresenceItem.PresenceItem viewer = Presence(copies[1]);
 			string activated = null, deactivated = null;
 			CheckBox video = null;
+			Form slave = null;
+			int width = 0;
+			Action findVideo = delegate
+			{
+				foreach (Control panel in Ui.OpenForm("MasterSeparate").Controls)
+					foreach (Control c in panel.Controls)
+						if (c is CheckBox && c.Name == "Video")
+							video = (CheckBox)c;
+			};
 			Ui.Run(delegate
 			{
 				viewer.ItemActivated += delegate(object s, PresenceItemEventArgs e) { activated = e.ItemName; };
 				viewer.ItemDeActivated += delegate(object s, PresenceItemEventArgs e) { deactivated = e.ItemName; };
 				copies[1].SeparateItem();
 				copies[0].SeparateItem();
-				foreach (Control panel in Ui.OpenForm("MasterSeparate").Controls)
-					foreach (Control c in panel.Controls)
-						if (c is CheckBox && c.Name == "Video")
-							video = (CheckBox)c;
+				slave = Ui.OpenForm("SlaveSeparate");
+				width = slave.Width;
+				findVideo();
 				video.Checked = true;
 			});
 			Ui.WaitFor(() => activated == "Video");
 			Assert.IsType<VideoItem>(viewer.ActiveItems["Video"]);
 			Assert.IsType<NameItem>(viewer.ActiveItems[viewer.DefaultItem]);
-			Assert.Equal(1, Ui.Run(() => Ui.OpenForm("SlaveSeparate").Controls.Count));
+			Assert.Equal(1, Ui.Run(() => slave.Controls.Count));
+			Assert.Equal(width + 150, Ui.Run(() => slave.Width));
+			// Each frame of the video sub-item lets go of the one before.
+			PictureBox frames = (PictureBox)Ui.Run(() => ((SideItem.IItem)viewer.ActiveItems["Video"]).GetTransientFocus(new Size(150, 150)));
+			Ui.WaitFor(() => frames.Image != null);
+			Image first = Ui.Run(() => frames.Image);
+			Ui.WaitFor(() => frames.Image != first);
+			Assert.Throws<ArgumentException>(() => first.Width);
+			// The owner's window, opened again, shows the active sub-item checked.
+			Ui.Run(delegate
+			{
+				Ui.OpenForm("MasterSeparate").Close();
+				copies[0].SeparateItem();
+				findVideo();
+			});
+			Assert.True(video.Checked);
 			Ui.Run(() => video.Checked = false);
 			Ui.WaitFor(() => deactivated == "Video");
 			Assert.False(viewer.IsActive("Video"));
-			Assert.Equal(0, Ui.Run(() => Ui.OpenForm("SlaveSeparate").Controls.Count));
+			Assert.Equal(0, Ui.Run(() => slave.Controls.Count));
+			Assert.Equal(width, Ui.Run(() => slave.Width));
+			// A closed viewer's window follows the activations no more.
 			Ui.Run(delegate
 			{
-				Ui.OpenForm("SlaveSeparate").Close();
-				Ui.OpenForm("MasterSeparate").Close();
+				slave.Close();
+				activated = null;
+				video.Checked = true;
 			});
+			Ui.WaitFor(() => activated == "Video");
+			Assert.Equal(0, Ui.Run(() => slave.Controls.Count));
+			Ui.Run(() => Ui.OpenForm("MasterSeparate").Close());
 		}
 
 		[Fact]
@@ -182,18 +217,23 @@ namespace Tests
 			Item[] copies = TwoCopies("Cellar");
 			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
 			int frames = 0;
+			Control noPicture = null;
 			Ui.Run(delegate
 			{
 				viewer.ImageChanged += delegate { frames++; };
-				owner.Nimbus = 50;
+				foreach (Control c in copies[1].GetTransientFocus(new Size(200, 150)).Controls)
+					if (c.Text == "No Picture Available")
+						noPicture = c;
+				owner.Nimbus = 30;
 			});
-			Ui.WaitFor(() => viewer.Nimbus == 50);
+			Ui.WaitFor(() => viewer.Nimbus == 30 && noPicture.Visible);
 			System.Threading.Thread.Sleep(300);
 			Ui.Run(() => frames = 0);
 			System.Threading.Thread.Sleep(2500);
 			Assert.Equal(0, Ui.Run(() => frames));
 			Ui.Run(() => owner.Nimbus = 100);
 			Ui.WaitFor(() => frames > 0);
+			Ui.WaitFor(() => !noPicture.Visible);
 		}
 
 		[Fact]
@@ -211,8 +251,9 @@ namespace Tests
 		[Fact]
 		public void NimbusAndFocusGiveAwareness()
 		{
-			Item[] copies = TwoCopies("Garden");
-			PresenceItem.PresenceItem owner = Presence(copies[0]), viewer = Presence(copies[1]);
+			MainModel ann, bob;
+			Place[] garden = Ui.WithPresence("Garden", out ann, out bob);
+			PresenceItem.PresenceItem owner = Presence(Ui.ItemOf(garden[0], "Presence", true)), viewer = Presence(Ui.ItemOf(garden[1], "Presence", false));
 			Ui.Run(delegate
 			{
 				owner.Nimbus = 50;
@@ -226,6 +267,16 @@ namespace Tests
 			Assert.Equal("Garden", viewer.PlaceName);
 			Assert.Equal("Ann", viewer.OwnerName);
 			Assert.Equal(100, viewer.OwnerAwareness);
+			// Bob's own nimbus in the place scales Ann's awareness of him.
+			bool changed = false;
+			Ui.Run(delegate
+			{
+				viewer.OwnerAwarenessChanged += delegate { changed = true; };
+				garden[1].CreateItem("Presence");
+			});
+			Ui.WaitFor(() => Ui.ItemOf(garden[1], "Presence", true) != null);
+			Ui.Run(() => Presence(Ui.ItemOf(garden[1], "Presence", true)).Nimbus = 30);
+			Ui.WaitFor(() => changed && viewer.OwnerAwareness == 30);
 		}
 	}
 }

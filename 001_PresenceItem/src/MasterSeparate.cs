@@ -66,6 +66,7 @@ namespace PresenceItem {
           check.Location=new Point(67,118);
           // The handler recovers the item from the check box name.
           check.Name=itemName;
+          check.Checked=presence.IsActive(itemName);
           check.CheckedChanged+=new EventHandler(check_CheckedChanged); 
           curPanel.Controls.Add(check);
           curPanel.Controls.Add(curControl);

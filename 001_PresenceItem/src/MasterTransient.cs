@@ -314,8 +314,9 @@ namespace PresenceItem
 
     private void MasterTransient_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
     {
-      // Runs on every repaint, so focus returns to the message box and its text is reselected each
-      // time the control paints.
+      // Runs on the first paint only, so the message box takes focus with its text selected when
+      // the control is shown, and later repaints leave what the user is doing alone.
+      this.Paint -= new System.Windows.Forms.PaintEventHandler(this.MasterTransient_Paint);
       this.Focus();
       this.messageBox.Focus();
       messageBox.SelectAll();
@@ -342,6 +343,7 @@ namespace PresenceItem
           MessageBox.Show(msg, "Error loading picture file.");
         }
       }
+      dialog.Dispose();
     }
   }
 }

@@ -578,7 +578,7 @@ namespace PresenceItem
 			#region owner awareness
 			if (!this.master)
 			{
-				currentUserNimbusPath = placeKey + CurrentUserKey + "/nimbus";
+				currentUserNimbusPath = placeKey + "/" + CurrentUserKey + "/nimbus";
 				currentUserNimbusSub = new Subscription();
 				currentUserNimbusSub.BeginInit();
 				currentUserNimbusSub.Pattern = currentUserNimbusPath;
@@ -793,9 +793,10 @@ namespace PresenceItem
         // to get rid of subscriptions.  The form returned by getawareness or getTransientFocus will be disposed once after the StopItem method is called, nothing else will occur.
         public void StopItem()
         {
-			// Only the subscriptions every copy has are unhooked here; the owner-only ones follow
-			// in the branch below.
+			// The subscriptions every copy has are unhooked here; the owner-only and viewer-only
+			// ones follow in the branches below.
 			nimbusSub.Notified -= new SubscriptionEventHandler(nimbusSub_Notified);
+			focusSub.Notified -= new SubscriptionEventHandler(focusSub_Notified);
 			messageSub.Notified -= new SubscriptionEventHandler(messageSub_Notified);
 			imageSub.Notified -= new SubscriptionEventHandler(imageSub_Notified);
 			activitySub.Notified -= new SubscriptionEventHandler(activitySub_Notified);
@@ -805,6 +806,7 @@ namespace PresenceItem
 			if (this.master)
 			{
 				bigImageRequestSub.Notified -= new SubscriptionEventHandler(bigImageRequestSub_Notified);
+				soundSub.Notified -= new SubscriptionEventHandler(soundSub_Notified);
 				idle.InputIdle -= new EventHandler(idle_InputIdle);
 				idle.InputActive -= new EventHandler(idle_InputActive);
 				// The owner's video is stopped and idle tracking disabled, so nothing writes to
@@ -812,12 +814,18 @@ namespace PresenceItem
 				StopVideo();
 				idle.Enabled = false;
             }
+			else
+			{
+				currentUserNimbusSub.Notified -= new SubscriptionEventHandler(ownerAwareness_Notified);
+				ownerFocusSub.Notified -= new SubscriptionEventHandler(ownerAwareness_Notified);
+			}
 
             StopItems();
             if (tile != null)
                 tile.Dispose();
             if (transients != null)
-                transients = null;
+                foreach (Control t in new ArrayList(transients))
+                    t.Dispose();
             if (separate != null)
                 separate.Dispose();
         }

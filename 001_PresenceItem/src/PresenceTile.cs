@@ -113,6 +113,9 @@ namespace PresenceItem {
                 if (components != null) {
                     components.Dispose();
                 }
+                onlinePicture.Dispose();
+                awayPicture.Dispose();
+                busyPicture.Dispose();
             }
             // Detach from the presence so its events no longer call into this disposed tile or
             // keep it reachable.
@@ -121,6 +124,7 @@ namespace PresenceItem {
             presence.PictureChanged -= new EventHandler(presence_PictureChanged);
             presence.StatusChanged -= new EventHandler(presence_StatusChanged);
             presence.NameChanged -= new EventHandler(presence_NameChanged);
+            presence.OwnerAwarenessChanged -= new EventHandler(presence_OwnerAwarenessChanged);
             base.Dispose( disposing );
         }
 
@@ -283,6 +287,7 @@ namespace PresenceItem {
                 this.nameStatusPanel.Visible = true;
                 nameStatusPanel.Dock = DockStyle.Top;
                 nameStatusPanel.Height = 10;
+                nameLbl.Text = presence.OwnerName;
 
                 //message
                 messageLbl.Visible = true;
@@ -292,7 +297,10 @@ namespace PresenceItem {
                 //picture
                 pictureBox.Visible = true;
                 pictureBox.Dock = DockStyle.Fill;
+                Image old = pictureBox.Image;
 				pictureBox.Image = presence.GetPicture(pictureBox.Size);
+                if (old != null)
+                    old.Dispose();
                 pictureBox.BringToFront();
             }
                 //FULL 
@@ -300,6 +308,7 @@ namespace PresenceItem {
                 //name/status
                 this.nameStatusPanel.Visible = true;
                 nameStatusPanel.Dock = DockStyle.Top;
+                nameLbl.Text = presence.OwnerName;
 
                 //message
                 messageLbl.Visible = true;

@@ -24,6 +24,8 @@ namespace PresenceItem {
          components.Dispose();
         }
       }
+      this.presence.ItemActivated -=new PresenceItemEventHandler(presence_ItemActivated);
+      this.presence.ItemDeActivated -=new PresenceItemEventHandler(presence_ItemDeActivated);
       base.Dispose( disposing );
     }
   
@@ -54,6 +56,8 @@ namespace PresenceItem {
       // The name keys the panel stored on activation.
       Panel itemPanel = itemDisplays[e.ItemName] as Panel;
       this.Controls.Remove(itemPanel);
+      itemPanel.Dispose();
+      this.Width-=150;
       itemDisplays.Remove(e.ItemName);
     }
   }

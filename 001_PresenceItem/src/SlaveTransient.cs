@@ -139,6 +139,7 @@ namespace PresenceItem
 			// video wins.
 			if(this.presence.Nimbus >= this.presence.VideoAwareness)
 			{
+				this.pictureLbl.Visible = false;
 				Image image = this.pictureBox.Image;
 				this.pictureBox.Image = this.presence.GetImage(this.pictureBox.Size);
 				if(image != null) image.Dispose();
@@ -146,13 +147,17 @@ namespace PresenceItem
 			else if (this.presence.Nimbus >= this.presence.PictureAwareness)
 			{
 				this.pictureLbl.Visible = false;
+				Image image = this.pictureBox.Image;
 				this.pictureBox.Image = this.presence.GetPicture(this.pictureBox.Size);
+				if(image != null) image.Dispose();
 			}
 			else																
 			{
 				// Below the picture threshold the box is blanked and the placeholder text shows
 				// instead.
+				Image image = this.pictureBox.Image;
 				this.pictureBox.Image = null;
+				if(image != null) image.Dispose();
 				this.pictureLbl.Visible = true;
 			}
 

@@ -82,13 +82,17 @@ namespace PresenceItem {
         try {
           IJPEG jpeg = new JPEG() as IJPEG;
           Photo photo = jpeg.Decompress((IMemory)(Collabrary.Buffer)e.Value) as Photo;
-          image = Image.FromHbitmap(((IPhotoEx2)photo).Hbitmap);
+          Image decoded = Image.FromHbitmap(((IPhotoEx2)photo).Hbitmap);
+          image.Dispose();
+          image = decoded;
         } 
         catch (System.Exception) {
         }
-        // Both views share one Image.
+        // Both views share one Image; the previous frame is disposed once both show the new one.
+        Image old = large.Image;
         medium.Image = image;
         large.Image =image;
+        if (old != null) old.Dispose();
       }
     }
 
