@@ -56,8 +56,19 @@ namespace Tests
 			MainModel dee = Ui.LogIn("Dee", "dee@example.com");
 			Ui.WaitFor(() => added != null);
 			Assert.Equal("Dee", Ui.Run(() => added.DisplayName));
-			Assert.Equal("Online", Ui.Run(() => added.Status));
+			// "/online" is written after the name, so it may arrive just after PersonAdded.
+			Ui.WaitFor(() => added.Status == "Online");
 			Assert.Contains(added, Ui.Run(() => new ArrayList(first.People)).ToArray());
+			// Equal to a person with the same key in other case, as with ==, and to nothing else.
+			Assert.True(added.Equals(new Person(Ui.Dictionary(first), first, added.Key.ToUpper())));
+			Assert.False(added.Equals(added.Key));
+			bool renamed = false;
+			Ui.Run(delegate
+			{
+				added.NameChanged += delegate { renamed = true; };
+				Ui.Dictionary(dee)[dee.Owner.Key] = "Deb";
+			});
+			Ui.WaitFor(() => renamed && added.DisplayName == "Deb");
 		}
 
 		[Fact]
@@ -128,7 +139,8 @@ namespace Tests
 			});
 			Ui.WaitFor(() => added != null);
 			Assert.Equal("PresenceTile", Ui.Run(() => added.GetTile(100).GetType().Name));
-			Assert.Equal("SlaveTransient", Ui.Run(() => added.GetTransientFocus(new System.Drawing.Size(200, 150)).GetType().Name));
+			Control transient = Ui.Run(() => added.GetTransientFocus(new System.Drawing.Size(200, 150)));
+			Assert.Equal("SlaveTransient", transient.GetType().Name);
 			Ui.Run(() => added.SeparateItem());
 			Assert.NotNull(Ui.Run(() => Ui.OpenForm("SlaveSeparate")));
 			Ui.Run(() => Ui.OpenForm("SlaveSeparate").Close());
@@ -136,6 +148,9 @@ namespace Tests
 			Item mine = Ui.ItemOf(den[0], "Presence", true);
 			Ui.Run(() => mine.Delete());
 			Ui.WaitFor(() => Ui.ItemOf(den[1], "Presence", false) == null && Ui.ItemOf(den[0], "Presence", true) == null);
+			// The stopped item disposes its transient, and the host may dispose it again.
+			Assert.True(Ui.Run(() => transient.IsDisposed));
+			Ui.Run(() => transient.Dispose());
 		}
 
 		[Fact]
@@ -157,6 +172,17 @@ namespace Tests
 			MainModel ann = Ui.LogIn("Ann", "ann7@example.com");
 			MainModel bob = Ui.LogIn("Bob", "bob7@example.com");
 			Assert.Contains("Item Template", Ui.Run(() => new ArrayList(ann.ItemTypes)).ToArray());
+			// A DLL in the folder that is not a managed assembly is passed over.
+			string broken = System.IO.Path.Combine("items", "broken.dll");
+			System.IO.File.WriteAllText(broken, "not an assembly");
+			try
+			{
+				Assert.Contains("Item Template", Ui.Run(() => new ArrayList(new ItemFactory(Ui.Dictionary(ann), ann.Owner).GetItemTypeNames())).ToArray());
+			}
+			finally
+			{
+				System.IO.File.Delete(broken);
+			}
 			Place[] porch = Ui.Join("Porch", ann, bob);
 			Ui.Run(() => porch[0].CreateItem("Item Template"));
 			Ui.WaitFor(() => Ui.ItemOf(porch[1], "Item Template", false) != null);
@@ -221,20 +247,28 @@ namespace Tests
 			MainModel bob = Ui.LogIn("Bob", "bob12@example.com");
 			Place nook = Ui.Join("Nook", bob)[0];
 			Place invited = null, uninvited = null, joined = null;
+			int invitations = 0;
 			Ui.Run(delegate
 			{
-				ann.Owner.InvitedPlace += delegate(object s, PlaceEventArgs e) { invited = e.Place; };
+				ann.Owner.InvitedPlace += delegate(object s, PlaceEventArgs e) { invited = e.Place; invitations++; };
 				ann.Owner.UninvitedPlace += delegate(object s, PlaceEventArgs e) { uninvited = e.Place; };
 				ann.Owner.SubscribedPlace += delegate(object s, PlaceEventArgs e) { joined = e.Place; };
+				// Deactivated and activated again, the owner hears each invitation once.
+				ann.Owner.DeActivate();
+				ann.Owner.Activate();
 				Map invitation = new Map();
 				invitation["type"] = "invitation";
 				invitation["owner"] = bob.Owner.Key;
 				invitation["place"] = nook.Key;
 				invitation["inviter"] = bob.Owner.Key;
 				invitation["invitee"] = ann.Owner.Key;
+				// Bob invites her twice to the same place.
+				Ui.Dictionary(bob)[nook.Key + "/invited/" + Guid.NewGuid()] = invitation;
 				Ui.Dictionary(bob)[nook.Key + "/invited/" + Guid.NewGuid()] = invitation;
 			});
-			Ui.WaitFor(() => invited != null);
+			Ui.WaitFor(() => invitations >= 2);
+			System.Threading.Thread.Sleep(300);
+			Assert.Equal(2, invitations);
 			Assert.Equal("Invitation to Nook from Bob", Ui.Run(() => ann.Owner.Invitation(invited).GetTile(30).Text));
 			Ui.Run(delegate
 			{
@@ -277,19 +311,40 @@ namespace Tests
 			int port = server.Port;
 			int starts = 0;
 			bool stopped = false;
+			MainModel eve = null;
 			Ui.Run(delegate
 			{
-				MainModel eve = new MainModel();
+				eve = new MainModel();
 				eve.SynchronizingObject = Ui.Sync;
 				eve.Started += delegate { starts++; };
 				eve.Stopped += delegate { stopped = true; };
 				eve.Start("Eve", "eve@example.com", "localhost", port.ToString());
 			});
 			Ui.WaitFor(() => starts == 1);
+			Owner before = eve.Owner;
+			int statusBefore = 0;
 			server.Stop();
 			Ui.WaitFor(() => stopped);
+			Ui.Run(() => before.StatusChanged += delegate { statusBefore++; });
 			new SdServer.Server(port).Start();
 			Ui.WaitFor(() => starts == 2, 20000);
+
+			// Only the reopened model and its new owner report.
+			Place added = null;
+			ArrayList removed = new ArrayList();
+			Ui.Run(delegate
+			{
+				eve.PlaceAdded += delegate(object s, PlaceEventArgs e) { added = e.Place; };
+				eve.PlaceRemoved += delegate(object s, PlaceEventArgs e) { removed.Add(e.Place); };
+				eve.CreatePlace("Terrace");
+			});
+			Ui.WaitFor(() => added != null);
+			Ui.Run(() => added.Delete());
+			Ui.WaitFor(() => removed.Count > 0);
+			System.Threading.Thread.Sleep(300);
+			Assert.Equal(new object[] { added }, Ui.Run(() => removed.ToArray()));
+			Assert.NotSame(before, eve.Owner);
+			Assert.Equal(0, statusBefore);
 		}
 
 		[Fact]

@@ -149,16 +149,16 @@ namespace CbModel
 			int length = this.mainModel.Owner.Key.Length;
 			string eventPath = e.Path;
 			string contactPath = eventPath.Substring(length);
-			// A new Person is built and subscribed on every notification, including deletes and
-			// value changes.
+			// Only a created contact is activated and followed; on a delete the one followed since
+			// its creation is let go.
 			Person contact = new Person(this.sd, this.mainModel, contactPath);
 			PersonEventArgs ea = new PersonEventArgs(contact);
-			contact.Activate();
-			contact.StatusChanged += new PersonEventHandler(contact_StatusChanged);
 					
 					
 			if (e.Reason == SubscriptionNotification.create)
 			{
+				contact.Activate();
+				contact.StatusChanged += new PersonEventHandler(contact_StatusChanged);
 				// Hashtable.Add throws if the same path is created twice without a delete in
 				// between.
 				this.contacts.Add(contactPath,contact);
@@ -166,6 +166,12 @@ namespace CbModel
 			}
 			else if (SubscriptionNotification.delete == e.Reason)
 			{
+				Person followed = this.contacts[contactPath] as Person;
+				if (followed != null)
+				{
+					followed.StatusChanged -= new PersonEventHandler(contact_StatusChanged);
+					followed.DeActivate();
+				}
 				this.contacts.Remove(contactPath);
 				this.OnContactRemoved(ea);
 			}
@@ -226,15 +232,14 @@ namespace CbModel
 		}
 
 		/// <summary>
-		/// Compares hash codes only, so different keys with the same hash count as equal; obj must
-		/// not be null.
+		/// Equal to a list whose key is the same ignoring case, as with == and !=.
 		/// </summary>
 		public override bool Equals(Object obj)
-		{ return this.GetHashCode() == obj.GetHashCode(); }
+		{ return this == (obj as ContactList); }
 
 		public override int GetHashCode()
 		{
-			return this.Key.GetHashCode();
+			return this.Key.ToLower().GetHashCode();
 		}
 		private void contact_StatusChanged(object sender, PersonEventArgs e)
 		{

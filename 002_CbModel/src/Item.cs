@@ -110,11 +110,11 @@ namespace CbModel {
 		}
 
 		public override bool Equals(Object obj)
-		{ return this.GetHashCode() == obj.GetHashCode(); }
+		{ return this == (obj as Item); }
 
 		public override int GetHashCode()
 		{
-			return this.Key.GetHashCode();
+			return this.Key.ToLower().GetHashCode();
 		}
 
 		public void SeparateItem()
@@ -258,13 +258,16 @@ namespace CbModel {
 		}
 
 		/// <summary>
-		/// On a delete signal the item stops and the entries under its key are removed.
+		/// On a delete signal the item stops, lets go of its handlers and the entries under its key
+		/// are removed.
 		/// </summary>
 		private void deleteSub_Notified(object sender, SubscriptionEventArgs e)
 		{
 			if (e.Reason == SubscriptionNotification.create)
 			{
 				this.StopItem();
+				this.deleteSub.Enabled = false;
+				this.item.ItemChanged -= new ChangeEventHandler(item_ItemChanged);
 				if (this.sd.Contains(this.Key + "*"))
 					this.sd.Remove(this.Key + "*");
 			}

@@ -96,7 +96,7 @@ namespace CbModel
 				item.StartItem(this.sd, key, master, currentUser.Key);
 			else
 			{
-				this.StartTimeCheckOwner(ownerKey, key ,item);
+				this.StartTimeCheckOwner(ownerKey, key ,item, master);
 				if (!this.startTmr.Enabled)
 					this.startTmr.Enabled = true;
 			}
@@ -104,9 +104,10 @@ namespace CbModel
 		}
 
 		/// <summary>
-		/// Queues the item and its path under the owner's key; several items may wait on one owner.
+		/// Queues the item, its path and whether it is master under the owner's key; several items
+		/// may wait on one owner.
 		/// </summary>
-		private void StartTimeCheckOwner(string ownerKey, string key, IItem item)
+		private void StartTimeCheckOwner(string ownerKey, string key, IItem item, bool master)
 		{
 			ArrayList keys;
 			if (this.ownerKeyToItems.Contains(ownerKey))
@@ -116,6 +117,7 @@ namespace CbModel
 			Map m = new Map();
 			m["item"] = item;
 			m["path"] = key;
+			m["master"] = master;
 
 			keys.Add(m);
 			this.ownerKeyToItems[ownerKey] = keys;
@@ -137,9 +139,8 @@ namespace CbModel
 						Debug.WriteLine("had to start an item");
 						string itemKey = m["path"] as string;
 						IItem item = m["item"] as IItem;
-						// Delayed items always start as non-master, whatever the master value
-						// given to MakeItem.
-						item.StartItem(this.sd, itemKey, false, owner.Key);
+						// Delayed items start with the master value given to MakeItem.
+						item.StartItem(this.sd, itemKey, (bool)m["master"], owner.Key);
 					}
 				}
 			}
@@ -189,6 +190,11 @@ namespace CbModel
 				}
 				catch (ReflectionTypeLoadException ex)
 				{
+					Debug.WriteLine(ex.Message);
+				}
+				catch (BadImageFormatException ex)
+				{
+					// A DLL that is not a managed assembly is skipped.
 					Debug.WriteLine(ex.Message);
 				}
 			}

@@ -206,8 +206,11 @@ namespace CbModel
 		/// Cancel, OK or none have been returned</returns>
 		public DialogResult PromptForLogin()
 		{
-			// A new form is made on each call; Start() reads its fields later, so Start() without
-			// arguments needs this to have run first, or loginForm is null.
+			// A new form is made on each call, and the previous one disposed; Start() reads its
+			// fields later, so Start() without arguments needs this to have run first, or loginForm
+			// is null.
+			if(loginForm != null)
+				loginForm.Dispose();
 			loginForm = new PromptForLoginForm();
 			return loginForm.ShowDialog();
 		}
@@ -263,6 +266,8 @@ namespace CbModel
 			// are not changed while they are being enumerated.
 			ArrayList deadItems = new ArrayList();
 
+			// Before the dictionary has opened there are no places yet.
+			if( this.places != null )
 			foreach( Place p in this.Places )
 				foreach( Item i in p.Items )
 					if(i.Owner==this.owner)
@@ -286,6 +291,9 @@ namespace CbModel
 			this.places = new Hashtable();
 			this.people = new Hashtable();
 			
+			// On a reopen the previous owner's subscriptions are turned off first.
+			if( this.owner != null )
+				this.owner.DeActivate();
 			this.owner = new Owner( this.sd, this, ownerEmail, ownerName );
 			this.owner.Activated += new PersonEventHandler(owner_Activated);
 			this.owner.UnsubscribedPlace+=new PlaceEventHandler(owner_UnsubscribedPlace);
@@ -308,6 +316,15 @@ namespace CbModel
 			// Started is raised before the subscriptions exist, so listeners see empty Places and
 			// People at first.
 			this.OnStarted( System.EventArgs.Empty );
+
+			// Subscriptions from an earlier activation are turned off, so only the new ones report.
+			if( this.placesChanged != null )
+			{
+				this.placesChanged.Enabled = false;
+				this.placesChanged.Notified -= new SubscriptionEventHandler(placesChanged_Notified);
+				this.peopleChanged.Enabled = false;
+				this.peopleChanged.Notified -= new SubscriptionEventHandler(peopleChanged_Notified);
+			}
 
 			this.placesChanged = new Subscription();
 			this.placesChanged.BeginInit();

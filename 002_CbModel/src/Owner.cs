@@ -23,8 +23,7 @@ namespace CbModel
 		private Hashtable contactLists;
 
 		/// <summary>
-		/// Keyed by place key; a second Added invitation for the same place makes Hashtable.Add
-		/// throw.
+		/// Keyed by place key; a second invitation to the same place takes the first one's entry.
 		/// </summary>
 		private Subscription invitationChange; //Notified when a user receives an invitation to a new place
 		private bool invitationChangeActive;
@@ -127,16 +126,15 @@ namespace CbModel
 		}
 
 		/// <summary>
-		/// Equality is by hash code only, so any object whose key hashes the same compares equal; a
-		/// null argument throws.
+		/// Equal to a person whose key is the same ignoring case, as with ==; never to null.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
-			return GetHashCode() == obj.GetHashCode();
+			return this == (obj as Person);
 		} 
 		public override int GetHashCode()
 		{
-			return Key.GetHashCode();	
+			return Key.ToLower().GetHashCode();	
 		}	
 		#endregion
 		#region Notifications
@@ -319,7 +317,7 @@ namespace CbModel
 				{
 					// Remember the invitation and activate the place so the invitation is announced
 					Item invitationItem = new Item(sd, mainModel, e.Path);
-					invitations.Add(invitedPlace.Key, invitationItem);
+					invitations[invitedPlace.Key] = invitationItem;
 
 					invitedPlace.Activated +=new PlaceEventHandler(invitedPlace_Activated);
 					invitedPlace.Activate();
@@ -436,16 +434,25 @@ namespace CbModel
 		}
 		
 		/// <summary>
-		/// Only the member subscription is turned off here; the contact list, invitation and
-		/// default presence subscriptions stay enabled.
+		/// The member and invitation subscriptions are turned off here, and in contacts mode the
+		/// contact list and default presence ones; Activate makes new ones.
 		/// </summary>
 		public override void DeActivate()
 		{
 			base.DeActivate();
 
 			subscriptionChangeActive = false;
+			invitationChangeActive = false;
 		
 			subscriptionChange.Enabled = false;
+			invitationChange.Enabled = false;
+			if( mainModel.ContactsMode )
+			{
+				contactListChangeActive = false;
+				defaultPresenceActive = false;
+				contactListChange.Enabled = false;
+				defaultPresence.Enabled = false;
+			}
 		}
 
 	}

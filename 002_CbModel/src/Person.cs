@@ -89,17 +89,17 @@ namespace CbModel
 		}
 
 		/// <summary>
-		/// Equality here reduces to comparing the hash codes of the keys.
+		/// Equal to another person whose key is the same ignoring case, as with ==.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
 			if(object.ReferenceEquals(null,obj)) return false;
-			return this.GetHashCode()==obj.GetHashCode();
+			return this == (obj as Person);
 		}
 
 		public override int GetHashCode()
 		{
-			return this.Key.GetHashCode();
+			return this.Key.ToLower().GetHashCode();
 		}
 		#endregion Equals ToString GetHashCode
 
@@ -111,6 +111,7 @@ namespace CbModel
 			this.nameChange = new Subscription();
 			this.nameChange.BeginInit();
 			this.nameChange.SubscriptionChanged += new SubscriptionChangedEventHandler(this.nameChange_SubscriptionChanged);
+			this.nameChange.Notified += new SubscriptionEventHandler(this.nameChange_Notified);
 			this.nameChange.Pattern = this.key;
 			this.nameChange.Enabled = true;
 			this.nameChange.Dictionary = this.sd;
@@ -147,6 +148,15 @@ namespace CbModel
 		{	
 			nameChangeActive=false;
 			this.nameChange.Enabled = false;
+			statusChangeActive=false;
+			this.statusChange.Enabled = false;
+			if(mainModel.ContactsMode)
+			{
+				ownerContactActive=false;
+				this.ownerContact.Enabled = false;
+				presenceActive=false;
+				this.presence.Enabled = false;
+			}
 		}
 
 		public virtual bool Active

@@ -494,16 +494,15 @@ namespace CbModel
 		}
 
 		/// <summary>
-		/// Equality compares hash codes only, while == and != compare keys ignoring case, so the
-		/// two can disagree.
+		/// Equal to a place whose key is the same ignoring case, as with == and !=.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
-			return GetHashCode() == obj.GetHashCode();
+			return this == (obj as Place);
 		} 
 		public override int GetHashCode()
 		{
-			return Key.GetHashCode();	
+			return Key.ToLower().GetHashCode();	
 		}
 		public bool IsSubscribed(Person person)
 		{
