@@ -42,6 +42,9 @@ namespace Tests
 			t.Start();
 			ready.WaitOne();
 			form = window;
+			// The test domain unloads only once this thread has left its message loop, which waits
+			// in native code that the unload cannot break into.
+			AppDomain.CurrentDomain.DomainUnload += delegate { form.BeginInvoke(new MethodInvoker(Application.ExitThread)); };
 			Console.SetError(System.IO.TextWriter.Synchronized(errors));
 		}
 
