@@ -135,7 +135,7 @@ namespace CbModel
 		private void contactSub_SubscriptionChanged(object sender, SubscriptionChangedEventArgs e)
 		{
 			// Any change other than a delete counts as the list becoming active.
-			if (e.Reason != SubscriptionNotification.delete)
+			if (e.Reason != SubscriptionNotification.ValueRemoved)
 			{	
 				ContactListEventArgs ea = new ContactListEventArgs(this);
 				this.OnActivate(ea);
@@ -155,7 +155,7 @@ namespace CbModel
 			PersonEventArgs ea = new PersonEventArgs(contact);
 					
 					
-			if (e.Reason == SubscriptionNotification.create)
+			if (e.Reason == SubscriptionNotification.ValueAdded)
 			{
 				contact.Activate();
 				contact.StatusChanged += new PersonEventHandler(contact_StatusChanged);
@@ -164,7 +164,7 @@ namespace CbModel
 				this.contacts.Add(contactPath,contact);
 				this.OnContactAdded(ea);
 			}
-			else if (SubscriptionNotification.delete == e.Reason)
+			else if (SubscriptionNotification.ValueRemoved == e.Reason)
 			{
 				Person followed = this.contacts[contactPath] as Person;
 				if (followed != null)

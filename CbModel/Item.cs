@@ -263,7 +263,7 @@ namespace CbModel {
 		/// </summary>
 		private void deleteSub_Notified(object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason == SubscriptionNotification.create)
+			if (e.Reason == SubscriptionNotification.ValueAdded)
 			{
 				this.StopItem();
 				this.deleteSub.Enabled = false;

@@ -153,14 +153,14 @@ namespace CbModel
 				string placeKey = e.Path.Substring(0, pos);
 				Place p =new Place(sd, mainModel, placeKey);
 
-				if( e.Reason == SubscriptionNotification.Added )
+				if( e.Reason == SubscriptionNotification.ValueAdded )
 				{
 					// The place is reported as subscribed only after it activates, so listeners
 					// see a place whose data is loaded.
 					p.Activated +=new PlaceEventHandler(subscribedPlace_Activated);
 					p.Activate();
 				}
-				else if( SubscriptionNotification.Removed == e.Reason )
+				else if( SubscriptionNotification.ValueRemoved == e.Reason )
 				{
 					// Removed is reported at once with a new, unactivated Place built from the
 					// key.
@@ -243,7 +243,7 @@ namespace CbModel
 		private void contactListChange_Notified(object sender, SubscriptionEventArgs e)
 		{
 			// Notified when a notification has occured that a new contact list was created
-			if( e.Reason == SubscriptionNotification.Added )
+			if( e.Reason == SubscriptionNotification.ValueAdded )
 			{
 				ContactList contactList = new ContactList(sd, mainModel, this, e.Path);
 				// A repeated Added for the same path makes Hashtable.Add throw.
@@ -251,7 +251,7 @@ namespace CbModel
 				contactList.Activated +=new ContactListEventHandler(contacts_Activated);
 				contactList.Activate();
 			}
-			else if( SubscriptionNotification.Removed == e.Reason )
+			else if( SubscriptionNotification.ValueRemoved == e.Reason )
 			{
 				// Null if the path was never added; listeners then get args with a null list.
 				ContactList contactList = (ContactList)contactLists[e.Path];
@@ -313,7 +313,7 @@ namespace CbModel
 				Place invitedPlace = new Place(sd, mainModel, placeKey);
 
 				// If the reason for the notifaction is that an item was added
-				if( e.Reason == SubscriptionNotification.Added )
+				if( e.Reason == SubscriptionNotification.ValueAdded )
 				{
 					// Remember the invitation and activate the place so the invitation is announced
 					Item invitationItem = new Item(sd, mainModel, e.Path);
@@ -324,7 +324,7 @@ namespace CbModel
 				}
 		
 				// If the reason for the notification is that an item was removed
-				else if( SubscriptionNotification.Removed == e.Reason )
+				else if( SubscriptionNotification.ValueRemoved == e.Reason )
 				{
 					// Fire off a place notification that the user has been uninvited
 					invitations.Remove(invitedPlace.Key);

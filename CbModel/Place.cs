@@ -513,7 +513,7 @@ namespace CbModel
 		private void itemsChanged_Notified(object sender, SubscriptionEventArgs e)
 		{
 			// If the reason for the notifaction is that an item was added
-			if( e.Reason == SubscriptionNotification.Added  )
+			if( e.Reason == SubscriptionNotification.ValueAdded  )
 			{
 				// Make sure the item is still in there
 				if( sd.Contains(e.Path) )
@@ -527,7 +527,7 @@ namespace CbModel
 				}
 			}
 			// If the reason for the notification is that an item was removed
-			else if( SubscriptionNotification.Removed == e.Reason )
+			else if( SubscriptionNotification.ValueRemoved == e.Reason )
 			{
 				// Null if the item was never added; listeners then get args with a null item.
 				Item item = (Item)items[e.Path];
@@ -541,7 +541,7 @@ namespace CbModel
 		private void personChange_Notified(object sender, SubscriptionEventArgs e)
 		{
 			// Notified on any change to the people inside this place
-			if( e.Reason == SubscriptionNotification.Added )
+			if( e.Reason == SubscriptionNotification.ValueAdded )
 			{	
 				// A Person built here is new, so it normally goes through Activate; the else
 				// branch runs only if it reports active at once.
@@ -557,7 +557,7 @@ namespace CbModel
 					person_Activated(null, ae);
 				}
 			}
-			else if( SubscriptionNotification.Removed == e.Reason && people.Contains(e.PreviousValue))
+			else if( SubscriptionNotification.ValueRemoved == e.Reason && people.Contains(e.PreviousValue))
 			{
 				Person p = (Person) people[e.PreviousValue];
 

@@ -68,13 +68,13 @@ namespace PresenceItem
 		private void activeSub_Notified(object sender, SubscriptionEventArgs e)
 		{
 			string name = e.Path.Substring(e.Path.LastIndexOf('/') + 1);
-			if (e.Reason == SubscriptionNotification.Added && !IsActive(name))
+			if (e.Reason == SubscriptionNotification.ValueAdded && !IsActive(name))
 			{
 				StartSubItem(name);
 				if (ItemActivated != null)
 					ItemActivated(this, new PresenceItemEventArgs(name));
 			}
-			else if (e.Reason == SubscriptionNotification.Removed && IsActive(name))
+			else if (e.Reason == SubscriptionNotification.ValueRemoved && IsActive(name))
 			{
 				(activeItems[name] as IItem).StopItem();
 				activeItems.Remove(name);

@@ -841,7 +841,7 @@ namespace PresenceItem
         #region sound
 		private void soundSub_Notified(object sender, SubscriptionEventArgs e)
 		{
-			if (SubscriptionNotification.Remove != e.Reason)
+			if (SubscriptionNotification.ValueRemoved != e.Reason)
                 spkr.Play(e.Value as IWaveform);
 		}
         #endregion
@@ -849,7 +849,7 @@ namespace PresenceItem
 
         private void ownerAwareness_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Remove != e.Reason)
+            if (SubscriptionNotification.ValueRemoved != e.Reason)
                 OnOwnerAwarenessChanged(new EventArgs());
         }
         #endregion
@@ -857,7 +857,7 @@ namespace PresenceItem
 
         private void imageSub_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (e.Reason != SubscriptionNotification.Remove)
+            if (e.Reason != SubscriptionNotification.ValueRemoved)
             {
                 // The new image is stored before the old one is disposed, so the field never
                 // points at a disposed image.
@@ -875,7 +875,7 @@ namespace PresenceItem
 
 		private void bigImageRequestSub_Notified(object sender, SubscriptionEventArgs e)
 		{
-			if (SubscriptionNotification.Remove != e.Reason)
+			if (SubscriptionNotification.ValueRemoved != e.Reason)
 			{
 				// The shared value is a count of open requests. Only zero stops the big video, so
 				// any other value, negative included, starts it when the owner allows it.
@@ -898,7 +898,7 @@ namespace PresenceItem
         private void bigImageSub_Notified(object sender, SubscriptionEventArgs e)
 		{
 			// Big image updates are passed on only while the owner allows big video.
-			if (this.AllowBigVideo && SubscriptionNotification.Remove != e.Reason)
+			if (this.AllowBigVideo && SubscriptionNotification.ValueRemoved != e.Reason)
 				OnBigImageChanged(new EventArgs());
         }
         #endregion
@@ -907,7 +907,7 @@ namespace PresenceItem
 
         private void activitySub_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Remove != e.Reason)
+            if (SubscriptionNotification.ValueRemoved != e.Reason)
                 OnStatusChanged(new EventArgs());
             // The item-changed event is raised even when the status is removed.
             ChangeEventArgs ce = new ChangeEventArgs(30);
@@ -919,7 +919,7 @@ namespace PresenceItem
 
         private void pictureSub_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Remove != e.Reason)
+            if (SubscriptionNotification.ValueRemoved != e.Reason)
                 OnPictureChanged(new EventArgs());
             // Raised even when the picture is removed.
             ChangeEventArgs ce = new ChangeEventArgs(60);
@@ -931,7 +931,7 @@ namespace PresenceItem
 
         private void messageSub_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Remove != e.Reason)
+            if (SubscriptionNotification.ValueRemoved != e.Reason)
                 OnMessageChanged(new EventArgs());
             // Raised even when the message is removed.
             ChangeEventArgs ce = new ChangeEventArgs(40);
@@ -942,7 +942,7 @@ namespace PresenceItem
 
         private void nimbusSub_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Remove != e.Reason && e.Value != null)
+            if (SubscriptionNotification.ValueRemoved != e.Reason && e.Value != null)
             {
 
                 this.nimbus = (int)(e.Value);
@@ -968,7 +968,7 @@ namespace PresenceItem
 
 		private void focusSub_Notified(object sender, SubscriptionEventArgs e)
 		{
-			if (SubscriptionNotification.Remove != e.Reason && e.Value != null)
+			if (SubscriptionNotification.ValueRemoved != e.Reason && e.Value != null)
 			{
 				this.focus = (int)(e.Value);
 				this.OnFocusChanged(new EventArgs());

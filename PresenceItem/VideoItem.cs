@@ -74,8 +74,8 @@ namespace PresenceItem {
     }
 
     private void imageSub_Notified(object sender, SubscriptionEventArgs e) {
-      if(e.Reason == SubscriptionNotification.Added ||
-         e.Reason == SubscriptionNotification.Value) {
+      if(e.Reason == SubscriptionNotification.ValueAdded ||
+         e.Reason == SubscriptionNotification.ValueChanged) {
         // Stays a blank 172x144 frame if decoding fails, since the exception is swallowed.
         Image image = new Bitmap(imageWidth, imageHeight);
         

@@ -50,9 +50,7 @@ namespace GroupLab.Networking
 
 	public enum SubscriptionNotification
 	{
-		Added = 0, create = 0, ValueAdded = 0,
-		Removed = 1, delete = 1, ValueRemoved = 1, Remove = 1,
-		ValueChanged = 2, Value = 2
+		ValueAdded, ValueRemoved, ValueChanged
 	}
 
 	public class SubscriptionEventArgs : EventArgs
@@ -218,10 +216,10 @@ namespace GroupLab.Networking
 				subscriptions.Add(s);
 				foreach (Entry found in Found(s.Pattern))
 				{
-					SubscriptionEventArgs e = new SubscriptionEventArgs(found.Path, found.Value, null, SubscriptionNotification.Added);
+					SubscriptionEventArgs e = new SubscriptionEventArgs(found.Path, found.Value, null, SubscriptionNotification.ValueAdded);
 					Post(delegate { s.Raise(e); });
 				}
-				Post(delegate { s.RaiseChanged(new SubscriptionChangedEventArgs(SubscriptionNotification.Added)); });
+				Post(delegate { s.RaiseChanged(new SubscriptionChangedEventArgs(SubscriptionNotification.ValueAdded)); });
 			}
 		}
 
@@ -269,8 +267,8 @@ namespace GroupLab.Networking
 
 		private void Changed(long change, string path, object value, object previous, bool existed, bool mine)
 		{
-			SubscriptionNotification reason = value == null ? SubscriptionNotification.Removed
-				: existed ? SubscriptionNotification.ValueChanged : SubscriptionNotification.Added;
+			SubscriptionNotification reason = value == null ? SubscriptionNotification.ValueRemoved
+				: existed ? SubscriptionNotification.ValueChanged : SubscriptionNotification.ValueAdded;
 			lock (syncRoot)
 			{
 				int waiting = Pending(path);
