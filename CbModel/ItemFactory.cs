@@ -42,7 +42,7 @@ namespace CbModel
 			this.ownerKeyToItems = new Hashtable();
 			this.startTmr = new Timer();
 			this.startTmr.Enabled = false;
-			this.startTmr.Tick +=new EventHandler(tooltipTmr_Tick);
+			this.startTmr.Tick +=new EventHandler(startTmr_Tick);
 			this.sd = sd;
 			this.owner = owner;
 			this.LoadItems();
@@ -123,7 +123,7 @@ namespace CbModel
 			this.ownerKeyToItems[ownerKey] = keys;
 		}
 
-		private void tooltipTmr_Tick(object sender, EventArgs e)
+		private void startTmr_Tick(object sender, EventArgs e)
 		{
 			ArrayList toRemove = new ArrayList();
 			// Keys are gathered first and removed after the loop, since a Hashtable cannot change

@@ -119,7 +119,7 @@ namespace CbModel
 		}
 
 
-		#region EqualsOverride???
+		#region Invitation and equality
 		public bool IsInvited(Place place)
 		{
 			return invitations.Contains(place.Key);

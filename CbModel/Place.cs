@@ -343,11 +343,11 @@ namespace CbModel
 			
 			// Returns the first member entry path that holds the owner's key, or an empty string
 			// when there is none.
-			foreach (SharedDictionary.Entry ont in sd[this.key + "/member/?"] as IEnumerable)
+			foreach (SharedDictionary.Entry entry in sd[this.key + "/member/?"] as IEnumerable)
 			{
-				if( (string)ont.Value == mainModel.Owner.Key )
+				if( (string)entry.Value == mainModel.Owner.Key )
 				{
-					key = ont.Path;
+					key = entry.Path;
 					break;
 				}
 			}
@@ -383,7 +383,7 @@ namespace CbModel
 			get
 			{ 
 				int num = 0;
-				foreach(SharedDictionary.Entry ont in sd[key + "/member/?" ] as IEnumerable)
+				foreach(SharedDictionary.Entry entry in sd[key + "/member/?" ] as IEnumerable)
 				{
 					++num;
 				}
@@ -404,8 +404,8 @@ namespace CbModel
 			// may touch the dictionary, happens outside it.
 			lock( sd.SyncRoot )
 			{
-				foreach(SharedDictionary.Entry ont in sd[Key + "/member/?"] as IEnumerable)
-					personKeys.Add(ont.Value);
+				foreach(SharedDictionary.Entry entry in sd[Key + "/member/?"] as IEnumerable)
+					personKeys.Add(entry.Value);
 			}
 
 			foreach(string personKey in personKeys)
@@ -461,10 +461,10 @@ namespace CbModel
 		{
 			ArrayList removalKeys = new ArrayList();
 
-			foreach(SharedDictionary.Entry ont in sd[key + "/member/?"] as IEnumerable)
+			foreach(SharedDictionary.Entry entry in sd[key + "/member/?"] as IEnumerable)
 			{
-				if( (string)ont.Value == person.Key )
-					removalKeys.Add(ont.Path);
+				if( (string)entry.Value == person.Key )
+					removalKeys.Add(entry.Path);
 			}
 
 			foreach(string s in removalKeys)
@@ -522,8 +522,8 @@ namespace CbModel
 					// A repeated Added for the same path makes Hashtable.Add throw.
 					items.Add(e.Path, item);
 
-					ItemEventArgs ie1 = new ItemEventArgs(item);
-					OnItemAdded(ie1);
+					ItemEventArgs ie = new ItemEventArgs(item);
+					OnItemAdded(ie);
 				}
 			}
 			// If the reason for the notification is that an item was removed

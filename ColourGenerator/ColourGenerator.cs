@@ -121,47 +121,47 @@ namespace ColourGenerator
                 hue = hue / 360;
                 // Hue is scaled to 0..1, and red sits one third of a turn ahead of green while
                 // blue sits one third behind. 0.6666667f / 2 is that third.
-                float v_h = hue + (0.6666667f / 2f);
+                float redHue = hue + (0.6666667f / 2f);
                 // Each shifted hue is wrapped back into 0..1 by a single step. This is enough
                 // because the input hue stays within 0..360 and the shift is at most one third.
-                if (v_h < 0) v_h++;
-                if (v_h > 1) v_h--;
-                float v_h2 = hue ;
-                if (v_h2 < 0) v_h2++;
-                if (v_h2 > 1) v_h2--;
-                float v_h4 = hue - (0.6666667f / 2f);
-                if (v_h4 < 0) v_h4++;
-                if (v_h4 > 1) v_h4--;
+                if (redHue < 0) redHue++;
+                if (redHue > 1) redHue--;
+                float greenHue = hue ;
+                if (greenHue < 0) greenHue++;
+                if (greenHue > 1) greenHue--;
+                float blueHue = hue - (0.6666667f / 2f);
+                if (blueHue < 0) blueHue++;
+                if (blueHue > 1) blueHue--;
 
                 // This is a piecewise ramp. The channel rises from v1 to v2 over the first sixth,
                 // holds at v2 until one half, falls back over the span to two thirds, then stays
                 // at v1.
-                if ((6 * v_h) < 1)
-                    result["red"] = (v1 + (v2 - v1) * 6 * v_h);
-                else if ((2 * v_h) < 1)
+                if ((6 * redHue) < 1)
+                    result["red"] = (v1 + (v2 - v1) * 6 * redHue);
+                else if ((2 * redHue) < 1)
                     result["red"] = v2;
-                else if ((3 * v_h) < 2)
-                    result["red"] = (v1 + (v2 - v1) * (0.6666667f - v_h) * 6);
+                else if ((3 * redHue) < 2)
+                    result["red"] = (v1 + (v2 - v1) * (0.6666667f - redHue) * 6);
                 else
                     result["red"] = v1;
 
-                if ((6 * v_h2) < 1)
-                    result["green"] = (v1 + (v2 - v1) * 6 * v_h2);
-                else if ((2 * v_h2) < 1)
+                if ((6 * greenHue) < 1)
+                    result["green"] = (v1 + (v2 - v1) * 6 * greenHue);
+                else if ((2 * greenHue) < 1)
                     result["green"] = v2;
-                else if ((3 * v_h2) < 2)
-                    result["green"] = (v1 + (v2 - v1) * (0.6666667f - v_h2) * 6);
+                else if ((3 * greenHue) < 2)
+                    result["green"] = (v1 + (v2 - v1) * (0.6666667f - greenHue) * 6);
                 else
                     result["green"] = v1;
 
                    // Blue uses the same ramp as red and green, applied to the hue shifted back by
                    // one third.
-                   if ((6 * v_h4) < 1)
-                   result["blue"] = (v1 + (v2 - v1) * 6 * v_h4);
-                else if ((2 * v_h4) < 1)
+                   if ((6 * blueHue) < 1)
+                   result["blue"] = (v1 + (v2 - v1) * 6 * blueHue);
+                else if ((2 * blueHue) < 1)
                     result["blue"] = v2;
-                else if ((3 * v_h4) < 2)
-                    result["blue"] = (v1 + (v2 - v1) * (0.6666667f - v_h4) * 6);
+                else if ((3 * blueHue) < 2)
+                    result["blue"] = (v1 + (v2 - v1) * (0.6666667f - blueHue) * 6);
                 else
                     result["blue"] = v1;
 
@@ -242,22 +242,22 @@ namespace ColourGenerator
         private void CreateBaseColour()
         {
 
-            ArrayList pastles = new ArrayList();
-            pastles.Add(Color.FromArgb(203, 229, 255));
-            pastles.Add(Color.FromArgb(203, 255, 203));
-            pastles.Add(Color.FromArgb(203, 255, 229));
-            pastles.Add(Color.FromArgb(203, 255, 255));
-            pastles.Add(Color.FromArgb(220, 238, 220));
-            pastles.Add(Color.FromArgb(220, 238, 238));
-            pastles.Add(Color.FromArgb(229, 203, 255));
-            pastles.Add(Color.FromArgb(229, 255, 203));
-            pastles.Add(Color.FromArgb(238, 220, 238));
-            pastles.Add(Color.FromArgb(238, 238, 220));
-            pastles.Add(Color.FromArgb(255, 203, 204));
-            pastles.Add(Color.FromArgb(255, 229, 203));
-            pastles.Add(Color.FromArgb(255, 255, 203));
+            ArrayList pastels = new ArrayList();
+            pastels.Add(Color.FromArgb(203, 229, 255));
+            pastels.Add(Color.FromArgb(203, 255, 203));
+            pastels.Add(Color.FromArgb(203, 255, 229));
+            pastels.Add(Color.FromArgb(203, 255, 255));
+            pastels.Add(Color.FromArgb(220, 238, 220));
+            pastels.Add(Color.FromArgb(220, 238, 238));
+            pastels.Add(Color.FromArgb(229, 203, 255));
+            pastels.Add(Color.FromArgb(229, 255, 203));
+            pastels.Add(Color.FromArgb(238, 220, 238));
+            pastels.Add(Color.FromArgb(238, 238, 220));
+            pastels.Add(Color.FromArgb(255, 203, 204));
+            pastels.Add(Color.FromArgb(255, 229, 203));
+            pastels.Add(Color.FromArgb(255, 255, 203));
             Random r = new Random();
-            baseColour = (Color)pastles[r.Next(pastles.Count)];
+            baseColour = (Color)pastels[r.Next(pastels.Count)];
         }
 
         /// <summary>

@@ -11,11 +11,11 @@ namespace PresenceItem
     /// </summary>
     public class IdleInputTracker
     {
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer timer;
 
         // PUBLIC EVENTS
 
-        [DescriptionAttribute("Occurs when there has been no user input for the duration given by the TiggerTime property.")]
+        [DescriptionAttribute("Occurs when there has been no user input for the duration given by the Interval property.")]
         public event System.EventHandler InputIdle;
         
         protected virtual void OnInputIdle(EventArgs e)
@@ -59,10 +59,10 @@ namespace PresenceItem
         {
             // Both timeout and tickInterval are in milliseconds.
             triggerTime = timeout;
-            timer1 = new Timer();
-            timer1.Interval = tickInterval;
-            timer1.Tick += new EventHandler(timer1_Tick);
-            timer1.Enabled = true;
+            timer = new Timer();
+            timer.Interval = tickInterval;
+            timer.Tick += new EventHandler(timer1_Tick);
+            timer.Enabled = true;
         }
         
         // Tick event
@@ -123,8 +123,8 @@ namespace PresenceItem
         [DefaultValue(true)]
         public bool Enabled
         {
-            get { return timer1.Enabled; }
-            set { timer1.Enabled = value; }
+            get { return timer.Enabled; }
+            set { timer.Enabled = value; }
         }   
     }
 }

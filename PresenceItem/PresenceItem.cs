@@ -170,7 +170,7 @@ namespace PresenceItem
         {
             get
             {
-                int index = 0;
+                int requests = 0;
 
                 if (sd != null)
                     if (sd.Contains(bigImageRequestPath))
@@ -179,14 +179,14 @@ namespace PresenceItem
                         {
                             // A value that is not an int counts as no requests instead of
                             // throwing.
-                            index = (int)(sd[bigImageRequestPath]);
+                            requests = (int)(sd[bigImageRequestPath]);
                         }
                         catch
                         {
-                            index = 0;
+                            requests = 0;
                         }
                     }
-                return index;
+                return requests;
             }
         }
 
@@ -281,11 +281,11 @@ namespace PresenceItem
             {
                 // Read-increment-write on a shared value; every copy of the item writes the same
                 // key.
-                int index = 0;
+                int requests = 0;
                 if (sd.Contains(bigImageRequestPath))
-                    index = (int)(sd[bigImageRequestPath]);
-                index++;
-                sd[bigImageRequestPath] = index;
+                    requests = (int)(sd[bigImageRequestPath]);
+                requests++;
+                sd[bigImageRequestPath] = requests;
             }
         }
 
@@ -298,13 +298,13 @@ namespace PresenceItem
             //a video image is no longer needed. Decrement the count and let everyone know.
             if (sd != null)
             {
-                int index = 0;
+                int requests = 0;
                 if (sd.Contains(bigImageRequestPath))
                 {
-                    index = (int)(sd[bigImageRequestPath]);
-                    index--;
+                    requests = (int)(sd[bigImageRequestPath]);
+                    requests--;
                 }
-                sd[bigImageRequestPath] = index;
+                sd[bigImageRequestPath] = requests;
             }
         }
 
@@ -542,8 +542,8 @@ namespace PresenceItem
             this.placeKey = (this.sd[this.path] as Map)["place"] as string;
             string owner = (this.sd[this.path] as Map)["owner"] as string;
             // Get the place's colour
-            Map map1 = this.sd[placeKey + "/colour"] as Map;
-            colour = new ColourGenerator.ColourGenerator(Color.FromArgb((int)map1["red"], (int)map1["green"], (int)map1["blue"]));
+            Map colourMap = this.sd[placeKey + "/colour"] as Map;
+            colour = new ColourGenerator.ColourGenerator(Color.FromArgb((int)colourMap["red"], (int)colourMap["green"], (int)colourMap["blue"]));
 
             this.OnStatusChanged(new EventArgs());
             separate = null;
@@ -879,9 +879,9 @@ namespace PresenceItem
 			{
 				// The shared value is a count of open requests. Only zero stops the big video, so
 				// any other value, negative included, starts it when the owner allows it.
-				int index= (int)(e.Value);
+				int requests = (int)(e.Value);
 
-                if (index == 0)
+                if (requests == 0)
                 {
                     StopBigVideo();
                 }
