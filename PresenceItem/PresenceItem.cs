@@ -954,7 +954,7 @@ namespace PresenceItem
 				// otherwise the frame rate follows 1/(101 - nimbus). Example: nimbus 100 gives 1
 				// frame per second, nimbus 90 gives 1/11, about one frame every 11 seconds.
 				if (this.master)
-					if (this.nimbus < 90)
+					if (this.nimbus < VideoAwareness)
 						this.StopVideo();
 					else
 						if (this.camera == null)

@@ -366,7 +366,7 @@ namespace PresenceItem {
 
         private void presence_ImageChanged(object sender, EventArgs e){
             // The live image is refreshed only at awareness 90 or above, the full band.
-            if (Awareness >= 90) {
+            if (Awareness >= presence.VideoAwareness) {
                 Image old = pictureBox.Image;
                 pictureBox.Image = presence.GetImage(pictureBox.Size);
                 if (old != null)
@@ -376,7 +376,7 @@ namespace PresenceItem {
 
         private void presence_PictureChanged(object sender, EventArgs e) {
             // The still picture applies only in the focused band, 60 up to but not including 90.
-            if (AwarenessBetween(60, 90)) {
+            if (AwarenessBetween(60, presence.VideoAwareness)) {
 				pictureBox.Image = presence.GetPicture(pictureBox.Size);
 			}
         }
@@ -433,13 +433,13 @@ namespace PresenceItem {
         private void pictureBox_SizeChanged(object sender, EventArgs e) {
             // Upper bound 101 makes this band cover 90 to 100 inclusive. Values from 60 up to but
             // not including 90 fall to the picture branch below.
-            if (AwarenessBetween(90, 101)) {
+            if (AwarenessBetween(presence.VideoAwareness, 101)) {
                 Image old = pictureBox.Image;
                 pictureBox.Image = presence.GetImage(pictureBox.Size);
                 if (old != null)
                     old.Dispose();
             }
-            else if (AwarenessBetween(60, 90)) {
+            else if (AwarenessBetween(60, presence.VideoAwareness)) {
                 pictureBox.Image = presence.GetPicture(pictureBox.Size);
             }       
         }
@@ -452,7 +452,7 @@ namespace PresenceItem {
 
         private void pictureBox_Click(object sender, EventArgs e) {
             //Only adjust camera at the 90% level, although a tad hacky ..
-            if (presence.Master == true && Awareness >= 90)
+            if (presence.Master == true && Awareness >= presence.VideoAwareness)
                 presence.UpdateCamera();
         }
         

@@ -108,22 +108,22 @@ namespace PresenceItem {
     public Control GetTile(int focus) {
       Size size = new Size(imageWidth, focus);
       medium.SuspendLayout();
-      float aspectRatio = 144f/172f;
+      float aspectRatio = (float)imageHeight/imageWidth;
       float curAspectRatio = (float)size.Height/size.Width;
 
       // A target wider than the image fits the height, otherwise the width; 344x100 gives 119x100,
       // and 100x200 gives 100x83.
       if(curAspectRatio < aspectRatio) {
         medium.Height = size.Height;
-        medium.Width = (int)((float)172 * size.Height / imageHeight);
+        medium.Width = (int)((float)imageWidth * size.Height / imageHeight);
       } else {
         medium.Width = size.Width;
-        medium.Height = (int)((float)imageHeight * size.Width / 172);
+        medium.Height = (int)((float)imageHeight * size.Width / imageWidth);
       }
       medium.ResumeLayout(true);
       
       // This is the height the image would take at full width.
-      maxHeight = (int)((float)imageHeight * size.Width / 172);//update this to reflect what the size is
+      maxHeight = (int)((float)imageHeight * size.Width / imageWidth);//update this to reflect what the size is
       return medium;
     }
 
@@ -144,7 +144,7 @@ namespace PresenceItem {
 
     public void SetWidth(int width) {
       // Width 172 gives 144; width 86 gives 72.
-      maxHeight = (int)((float)imageHeight * width / 172);
+      maxHeight = (int)((float)imageHeight * width / imageWidth);
     }
   }
 }
