@@ -147,8 +147,7 @@ namespace CbModel
 			// Strips the owner's key prefix to get the person's key; for owner "/u/a" and path
 			// "/u/a/users/b" this gives "/users/b".
 			int length = this.mainModel.Owner.Key.Length;
-			string eventPath = e.Path;
-			string contactPath = eventPath.Substring(length);
+			string contactPath = e.Path.Substring(length);
 			// Only a created contact is activated and followed; on a delete the one followed since
 			// its creation is let go.
 			Person contact = new Person(this.sd, this.mainModel, contactPath);

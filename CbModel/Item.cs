@@ -29,10 +29,8 @@ namespace CbModel {
 			this.key = key;
 			// The entry at key must exist as a Map with "owner" and "type", or construction
 			// throws.
-			object o = this.sd[this.Key];
-			Map m = (Map)o;
-			object owner = m["owner"];
-			string ownerKey  = (string)owner;
+			Map m = (Map)this.sd[this.Key];
+			string ownerKey = (string)m["owner"];
 			this.type = (string)m["type"];
 			
 			// This machine is master only when the current owner posted the item.

@@ -80,9 +80,7 @@ namespace CbModel
 				// Plug-in types need a public parameterless constructor, or GetConstructor returns
 				// null and Invoke throws.
 				ConstructorInfo c = t.GetConstructor(Type.EmptyTypes);
-				ConstructorInfo cb = c;
-				object[] oArray = new object[0];
-				item = cb.Invoke(oArray) as IItem;
+				item = c.Invoke(new object[0]) as IItem;
 			}
 			else
 			{
@@ -184,7 +182,7 @@ namespace CbModel
 								itemName = t.ToString();
 							else
 								itemName = ((SideItem.ItemNameAttribute)obj[0]).Name;
-							(itemTypes)[itemName] = t;
+							itemTypes[itemName] = t;
 						}
 					}
 				}

@@ -35,7 +35,6 @@ namespace CbModel
 
 			this.sd = sd;
 			this.mainModel = mainModel;			
-			this.key = key;
 			this.email = email;
 
 			this.InitPerson();

@@ -101,9 +101,9 @@ namespace PresenceItem
                 // below the last-input count, the elapsed time is counted across the wrap. For
                 // example, last = uint.MaxValue - 9 and now = 5 gives 9 + 5 + 1 = 15 ms.
                 if ( nowTicks >= lii.ticks )
-                    return TimeSpan.FromMilliseconds((double)(nowTicks - lii.ticks));
+                    return TimeSpan.FromMilliseconds(nowTicks - lii.ticks);
                 else
-                    return TimeSpan.FromMilliseconds((double)((uint.MaxValue - lii.ticks) + nowTicks + 1));
+                    return TimeSpan.FromMilliseconds((uint.MaxValue - lii.ticks) + nowTicks + 1);
             }
         }
         

@@ -359,7 +359,7 @@ namespace PresenceItem
             // Fits the photo inside the bounds and keeps its aspect ratio. Example: 400x300 into
             // 152x132 gives a ratio of 0.75 and a height of 114, so it becomes 152x114. A 300x400
             // photo would need height 202, so it is fitted by height instead: 99x132.
-            float ratio = (float)p.Height / (float)p.Width;
+            float ratio = (float)p.Height / p.Width;
             int newHeight = (int)(size.Width * ratio);
 
             if (newHeight < size.Height)
@@ -432,8 +432,7 @@ namespace PresenceItem
                 // Owner awareness is the owner's focus on the current user, scaled by the current
                 // user's nimbus, and truncated to an int. Example: focus 50 and nimbus 80 give 40;
                 // when neither key exists both default to 100, giving 100.
-                int ownerAwareness = (int)((((float)ownerFocus) / 100f) * ((float)ownerNimbus));
-                return ownerAwareness;
+                return (int)(ownerFocus / 100f * ownerNimbus);
             }
         }
 
@@ -470,7 +469,7 @@ namespace PresenceItem
             {
                 // Same product for this viewer: focus 75 and nimbus 60 give 45. Both getters
                 // refresh the cached fields from the dictionary when the keys exist.
-                return (int)((((float)this.UserFocus) / 100d) * ((float)this.Nimbus));
+                return (int)(this.UserFocus / 100d * this.Nimbus);
             }
         }
 

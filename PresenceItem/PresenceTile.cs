@@ -218,7 +218,7 @@ namespace PresenceItem {
                 // Awareness is nimbus scaled by focus as a percentage, floored at 5 so the tile
                 // never collapses. With nimbus 80 and focus 50 it is 40. With nimbus 10 and focus
                 // 20 it would be 2, which is raised to 5.
-                int a = (int)(((float)Nimbus) * ((float)UserFocus) / 100.0f);
+                int a = (int)((float)Nimbus * UserFocus / 100.0f);
                 if (a < 5) //Peripheral
                     a = 5;
                 return a;
