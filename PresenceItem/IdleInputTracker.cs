@@ -61,13 +61,13 @@ namespace PresenceItem
             triggerTime = timeout;
             timer = new Timer();
             timer.Interval = tickInterval;
-            timer.Tick += new EventHandler(timer1_Tick);
+            timer.Tick += new EventHandler(timer_Tick);
             timer.Enabled = true;
         }
         
         // Tick event
 
-        private void timer1_Tick(object sender, System.EventArgs e)
+        private void timer_Tick(object sender, System.EventArgs e)
         {
             TimeSpan idleTime = IdleTime;
             // The triggered flag makes each event fire once per change of state. InputActive can
